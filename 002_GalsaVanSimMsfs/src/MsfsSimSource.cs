@@ -121,7 +121,7 @@ public sealed class MsfsSimSource : ISimSource, IDisposable
     {
         // Searching is set only from Disconnected. A reconnect after failed attempts therefore
         // keeps the more specific Searching reason, and SetState dedupes repeats.
-        if (State == SimConnectionState.Disconnected) SetState(SimConnectionState.Searching, "looking for MSFS");
+        if (State == SimConnectionState.Disconnected) SetState(SimConnectionState.Connecting, "looking for MSFS");
 
         using var evt = new AutoResetEvent(false);
         // The event handle is handed to SimConnect so it can signal when packets are queued. The
@@ -134,7 +134,7 @@ public sealed class MsfsSimSource : ISimSource, IDisposable
             // 12th failure is logged. At a 5 s RetryDelay that is about once a minute.
             if (attempt == 0 || attempt % 12 == 0)
                 Diag($"MSFS not available yet (SimConnect_Open 0x{hr:X8}), retrying every {_opt.RetryDelay.TotalSeconds:0} s");
-            SetState(SimConnectionState.Searching, "waiting for MSFS to start");
+            SetState(SimConnectionState.Connecting, "waiting for MSFS to start");
             return false;
         }
 
@@ -304,7 +304,7 @@ public sealed class MsfsSimSource : ISimSource, IDisposable
             // keeps attempt growing and leaves Disconnects unchanged.
             if (!connected && reason != "stopped")
             {
-                SetState(SimConnectionState.Searching, "MSFS is starting up");
+                SetState(SimConnectionState.Connecting, "MSFS is starting up");
                 if (attempt == 0 || attempt % 12 == 0)
                     Diag("MSFS is starting up (not answering yet), retrying");
                 return false;

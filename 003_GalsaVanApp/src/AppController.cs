@@ -21,7 +21,7 @@ namespace GalsaVan.App;
 /// <c>_lock</c> because sim telemetry comes in on another thread.
 /// </summary>
 public sealed class AppController : IAsyncDisposable {
-    public const string SiteUrl = "https://airline.example/";
+    public static readonly string SiteUrl = Environment.GetEnvironmentVariable("GALSAVAN_SITE_URL") ?? "https://airline.example/";
     public static readonly string Version =
         typeof(AppController).Assembly.GetName().Version?.ToString(3) ?? "1.0.0";
 
@@ -292,7 +292,7 @@ public sealed class AppController : IAsyncDisposable {
             Log($"{cmd}: {ex}");
             // An invalid key signs out only when no flight is running. Mid-flight, the session
             // keeps its state and the error is only shown.
-            if (ex.Kind == ApiErrorKind.AuthInvalid && _session == null) await SignOutAsync(keepError: true);
+            if (ex.Kind == ApiErrorKind.Auth && _session == null) await SignOutAsync(keepError: true);
         }
         catch (Exception ex) {
             _error = "Something went wrong: " + ex.Message;
@@ -644,7 +644,7 @@ public sealed class AppController : IAsyncDisposable {
         if (_api == null || _resume is not var (pirepId, _)) return;
         Busy();
         try { await _api.CancelAsync(pirepId); }
-        catch (PhpvmsApiException ex) when (ex.Kind == ApiErrorKind.NotFound) { /* already evaluated */ }
+        catch (PhpvmsApiException ex) when (ex.Kind == ApiErrorKind.FlightGone) { /* already evaluated */ }
         _outbox.Purge(pirepId);
         // Storing "{}" as the flight state means LoadSaved finds no plan, so RestoreAsync won't
         // offer this flight for resume again.
@@ -682,7 +682,7 @@ public sealed class AppController : IAsyncDisposable {
 
     private void OnTelemetry(Telemetry t) {
         // Samples rejected by the filter update nothing, not even _telemetry.
-        if (!_filter.Check(t).Accept) return;
+        if (!_filter.Check(t).ok) return;
         LogLVarChanges(t);
         _telemetry = t;
         switch (_session) {
@@ -1163,7 +1163,7 @@ public sealed class AppController : IAsyncDisposable {
             aircraft,
             plannedTrack = p.Fixes.Select(x => new[] { x.Lat, x.Lon }),
             onTime = (e.Record.BlockOn ?? eta) is { } en ? FlightEngine.OnTime(en, p.SchedIn) is { } ot
-                ? new { text = ot.Text, late = ot.MinutesLate, actual = e.Record.BlockOn != null } : null : null,
+                ? new { text = ot.Text, late = ot.Minutes, actual = e.Record.BlockOn != null } : null : null,
             status = e.Status,
             taxiIn = e.TaxiIn,
             diverted = r.DivertedTo,

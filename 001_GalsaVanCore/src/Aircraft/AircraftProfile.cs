@@ -74,7 +74,7 @@ public interface IAircraftProfile
     IReadOnlyList<string> LVars { get; }
 
     /// <summary>Whether this profile's sim leaves the realistic mode display lights powered after capture.</summary>
-    bool ModeLightsOffOnCapture => false;
+    bool ModeLightsOffOnCapture { get; }
 
     /// <summary>Map raw L-vars onto a copy of the telemetry. Anything we can't read stays null.</summary>
     Telemetry Apply(Telemetry t);
@@ -87,6 +87,7 @@ public interface IAircraftProfile
 public sealed class StandardProfile : IAircraftProfile
 {
     public string Name => "Standard";
+    public bool ModeLightsOffOnCapture => false;
     /// <summary>
     /// Matches every title, so this profile has to be the last one tried.
     /// </summary>
@@ -103,6 +104,7 @@ public sealed class StandardProfile : IAircraftProfile
 public sealed class FenixA32xProfile : IAircraftProfile
 {
     public string Name => "Fenix A320 family";
+    public bool ModeLightsOffOnCapture => false;
     /// <summary>
     /// A null title gives false rather than throwing.
     /// </summary>

@@ -14,6 +14,7 @@ public sealed class FssEJetProfile : IAircraftProfile
     /// Shown in logs and the UI; any non-null title is matched by the predicate below.
     /// </summary>
     public string Name => "FSS E-Jet";
+    public bool ModeLightsOffOnCapture => false;
 
     /// <summary>
     /// Needs "FSS" plus "Embraer", "E-Jet" or a whole-word E17x/E19x code, so "FSS E175" matches

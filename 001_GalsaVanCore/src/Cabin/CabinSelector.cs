@@ -54,7 +54,7 @@ public sealed class ClipLibrary
         var m = NameRe.Match(Path.GetFileNameWithoutExtension(path));
         if (!m.Success) return null;
         // Duplicate tags collapse in the set, so "[A320][A320]" scores three, not six.
-        var tags = TagRe.Matches(m.Groups["tags"].Value).Select(t => t.Groups[1].Value).ToHashSet();
+        var tags = TagRe.Matches(m.Groups["tags"].Value).Cast<Match>().Select(t => t.Groups[1].Value).ToHashSet();
         return new Clip(path, m.Groups["type"].Value, tags, m.Groups["custom"].Success ? m.Groups["custom"].Value : "");
     }
 

@@ -29,3 +29,9 @@ public sealed record OnlinePilot(
 
 /// <summary>An airborne pilot's current leg.</summary>
 public sealed record OnlineFlight(string Ident, string Dep, string Arr, string Status);
+
+/// <summary>One poll of the chat feed: new rows, the cursor to ask from next, deleted ids and, when sent, who is online.</summary>
+public sealed record ChatPage(IReadOnlyList<ChatMessage> Messages, long LatestId, IReadOnlyList<long> DeletedIds)
+{
+    public IReadOnlyList<OnlinePilot>? Online { get; init; }
+}

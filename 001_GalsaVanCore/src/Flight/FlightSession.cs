@@ -141,7 +141,7 @@ public sealed class FlightSession : IAsyncDisposable
         // Frames arriving before StartAsync or ResumeAsync has built the uplink, or after filing,
         // are dropped and never reach the engine.
         if (Uplink is null || Filed) return;
-        if (!_filter.Check(t).Accepted) return;   // stale replay or teleport: keep the last good state
+        if (!_filter.Check(t).ok) return;   // stale replay or teleport: keep the last good state
         _last = t;
         var result = Engine.Feed(t);
         Queue(result);

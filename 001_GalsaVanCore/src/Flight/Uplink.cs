@@ -48,7 +48,7 @@ public sealed class Uplink
     private PhpvmsApiException? _stoppedBy;
 
     public UplinkStatus Status => new(_lastSuccess, _failures, _lastError, _stoppedBy,
-        Pending: _box.Count(PirepId, OutboxKind.Position),
+        PendingPositions: _box.Count(PirepId, OutboxKind.Position),
         PendingLogs: _box.Count(PirepId, OutboxKind.Log),
         DeadLetters: _box.DeadLetterCount(PirepId));
 
@@ -77,11 +77,12 @@ public sealed class Uplink
     }
 
     /// <summary>Best‑effort final push on shutdown — failures stay in the outbox.</summary>
-    public async Task<bool> FlushAsync(CancellationToken ct, int maxAttempts = 10)
+    public async Task<bool> FlushAsync(CancellationToken ct, int timeoutSeconds = 10)
     {
+        var deadline = _time.GetUtcNow().AddSeconds(timeoutSeconds);
         // Shutdown means "try again now" — the backoff gate must not survive the flight,
         // or a blip at landing would strand the last rows (and flip "completed" to false).
-        for (int attempt = 0; attempt < maxAttempts && !Stopped; attempt++)
+        while (_time.GetUtcNow() < deadline && !Stopped)
         {
             // Cleared on every attempt so a backoff set during the flight cannot block this final
             // push; each attempt retries immediately and then waits its own backoff.
@@ -92,7 +93,8 @@ public sealed class Uplink
             if (_failures == 0 && _box.Count(PirepId) == 0) return true; // empty outbox counts too
             // The delay grows with _failures, e.g. three failures wait 8 seconds, capped at
             // MaxBackoff.
-            if (_failures > 0) await Task.Delay(Backoff(_failures), _time, ct); // uplink stats untouched
+            var left = deadline - _time.GetUtcNow();
+            if (_failures > 0 && left > TimeSpan.Zero) await Task.Delay(Backoff(_failures) < left ? Backoff(_failures) : left, _time, ct); // uplink stats untouched
         }
         // Reports success only if the uplink was not stopped and nothing for this PIREP is left
         // queued.
@@ -142,7 +144,7 @@ public sealed class Uplink
             _lastError = null;
             _lastSuccess = now;
         }
-        catch (PhpvmsApiException ex) when (ex.Kind is ApiErrorKind.AuthExpired or ApiErrorKind.ServerClosed)
+        catch (PhpvmsApiException ex) when (ex.Kind is ApiErrorKind.Auth or ApiErrorKind.FlightGone)
         {
             // Auth expiry or a closed PIREP stops all further steps; Stopped stays true and
             // FlushAsync gives up too.

@@ -1,5 +1,6 @@
 using System.Text.Json;
 using System.Text.RegularExpressions;
+using GalsaVan.Core.Phpvms;
 
 namespace GalsaVan.Core.Liveries;
 
@@ -37,6 +38,24 @@ public sealed record LiveryFeed(
     IReadOnlyList<LiveryItem> Items,
     IReadOnlyList<LiveryFleet> Fleets)
 {
+    /// <summary>Reads GET /api/galsavan/liveries: `data` holds the liveries in LiveryItem's fields, snake_case
+    /// (packages as name/path pairs, folders as sim -> folder name), `fleets` the key/name lookup. An item with
+    /// an unsafe package name, zip path or folder name is dropped whole; a missing fleet_name comes from
+    /// the lookup.</summary>
+    public static LiveryFeed Parse(JsonElement root)
+    {
+        var fleets = root.TryGetProperty("fleets", out var f) && f.ValueKind == JsonValueKind.Array
+            ? JsonSerializer.Deserialize<List<LiveryFleet>>(f, PhpvmsJson.Options) ?? [] : [];
+        var items = JsonSerializer.Deserialize<List<LiveryItem>>(root.GetProperty("data"), PhpvmsJson.Options) ?? [];
+        return new(items
+            // Extract matches entries under the path with its trailing slash trimmed, so that is what is checked.
+            .Where(i => i.Packages is { } ps
+                && ps.All(p => p.Name is not null && IsSafePackageName(p.Name) && p.Path is not null && IsSafeZipPath(p.Path.TrimEnd('/')))
+                && (i.Folders?.Values.All(d => d is not null && IsSafePackageName(d)) ?? true))
+            .Select(i => i.FleetName is null ? i with { FleetName = fleets.FirstOrDefault(x => x.Key == i.Fleet)?.Name ?? i.Fleet } : i)
+            .ToList(), fleets);
+    }
+
     /// <summary>A package name is a directory name — one segment, no separators, no navigation.</summary>
     public static bool IsSafePackageName(string name) =>
         SafeName.IsMatch(name) && !name.EndsWith('.') && !name.EndsWith(' ');

@@ -55,7 +55,7 @@ public sealed class LiveryInstaller
                 return info.Attributes.HasFlag(FileAttributes.ReparsePoint) ? FolderKind.Link : FolderKind.Folder;
             // A missing directory with a LinkTarget is a dangling link. It counts as Link so
             // nothing is created over it or deleted through it.
-            return File.Exists(path) || info.LinkTarget is not null ? FolderKind.Link : FolderKind.None;
+            return File.Exists(path) || info.LinkTarget is not null ? FolderKind.Link : FolderKind.Missing;
         }
         catch (IOException) { return FolderKind.Link; }
         catch (UnauthorizedAccessException) { return FolderKind.Link; }
@@ -119,9 +119,9 @@ public sealed class LiveryInstaller
                     + " type=" + resp.Content.Headers.ContentType);
                 // A 200 to a Range request is the whole file again — overwrite instead of appending.
                 if (resp.StatusCode != System.Net.HttpStatusCode.PartialContent) received = 0;
-                await using var body = await resp.Content.ReadAsStreamAsync(attemptCt.Token);
+                using var body = await resp.Content.ReadAsStreamAsync(attemptCt.Token);
                 var mode = received > 0 ? FileMode.Append : FileMode.Create;
-                await using var fs = new FileStream(filePath, mode, FileAccess.Write, FileShare.None, 64 * 1024, useAsync: true);
+                using var fs = new FileStream(filePath, mode, FileAccess.Write, FileShare.None, 64 * 1024, useAsync: true);
                 var buf = new byte[64 * 1024];
                 int n;
                 while ((n = await body.ReadAsync(buf, attemptCt.Token)) > 0)
@@ -286,7 +286,7 @@ public sealed class LiveryInstaller
     /// <summary>Computes a file's sha256 as lower-case hex.</summary>
     public static async Task<string> Sha256Async(string path, CancellationToken ct)
     {
-        await using var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 64 * 1024, useAsync: true);
+        using var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 64 * 1024, useAsync: true);
         var h = await SHA256.HashDataAsync(fs, ct);
         return Convert.ToHexString(h).ToLowerInvariant();
     }

@@ -94,7 +94,7 @@ public static class LiveryPlanner
                 foreach (var (name, rec) in mine)
                     if (!pkgs.ContainsKey(name))
                         actions.Add(new(kindAt(Path.Combine(dir, name)) == FolderKind.Folder
-                            ? LiveryActionKind.Orphaned : LiveryActionKind.Forget, floc, name, null, rec));
+                            ? LiveryActionKind.Remove : LiveryActionKind.Forget, floc, name, null, rec));
             }
         }
         return actions;

@@ -65,6 +65,11 @@ public sealed class NotificationService
     {
         var data = await _api.GetNotificationsAsync(_since, ct);
 
+        // Only past what the server has seen, and never past its clock. Moved before anything is
+        // raised, so a Notified handler that saves Position saves this poll's.
+        if (data.TryGetProperty("now", out var now) && now.ValueKind == JsonValueKind.String)
+            _since = now.GetDateTime().ToUniversalTime();
+
         foreach (var item in data.GetProperty("data").EnumerateArray())
         {
             var n = new PilotNotification(
@@ -87,20 +92,17 @@ public sealed class NotificationService
         if (data.TryGetProperty("rank", out var rank) && rank.ValueKind == JsonValueKind.Object)
         {
             var id = rank.GetProperty("id").GetInt32();
+            var prev = _rankId;
+            // This is recorded even on the first poll, so the next change counts from here. It is
+            // also recorded when the rank is unchanged.
+            _rankId = id;
             // First run just records it: the name is already under the pilot's name in the header.
-            if (_rankId is { } prev && prev != id)
+            if (prev != null && prev != id)
                 Notified?.Invoke(new PilotNotification(
                     $"rank:{id}", "rank",
                     "New rank: " + rank.GetProperty("name").GetString(),
                     "", null, _time.GetUtcNow().UtcDateTime));
-            // This is recorded even on the first poll, so the next change counts from here. It is
-            // also recorded when the rank is unchanged.
-            _rankId = id;
         }
-
-        // Only past what the server has seen, and never past its clock.
-        if (data.TryGetProperty("now", out var now) && now.ValueKind == JsonValueKind.String)
-            _since = now.GetDateTime().ToUniversalTime();
     }
 
     /// <summary>Polls every <see cref="Interval"/> until <paramref name="ct"/> is cancelled.</summary>

@@ -311,7 +311,7 @@ public sealed class PhpvmsClient
         return new PhpvmsApiException(
             kind,
             $"{method} {path} -> {code}: {details ?? Truncate(body)}",
-            status, type, Truncate(body), details: details);
+            status, type, Truncate(body), detail: details);
     }
 
     private static PirepInfo ParsePirep(JsonElement root)

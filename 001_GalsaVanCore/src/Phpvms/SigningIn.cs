@@ -39,7 +39,7 @@ public static class SignIn
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or IOException)
         {
-            throw new PhpvmsApiException(ApiErrorKind.Network,
+            throw new PhpvmsApiException(ApiErrorKind.Transient,
                 "Can't reach the Skyway website: " + ex.Message, inner: ex);
         }
 
@@ -86,7 +86,7 @@ public static class SignIn
     {
         "invalid-credentials" => "Incorrect email/pilot ID or password.",
         "too-many-attempts" or "account-inactive" or "validation" => ex.Detail ?? ex.Message,
-        _ when ex.Kind == ApiErrorKind.Network && ex.ErrorType is null =>
+        _ when ex.Kind == ApiErrorKind.Transient && ex.ErrorType is null =>
             "Can't reach the Skyway website. Check your connection and try again.",
         _ => ex.Detail ?? "Sign-in failed. Try again, or contact Skyway staff if it keeps happening.",
     };

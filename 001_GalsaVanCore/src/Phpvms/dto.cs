@@ -100,17 +100,17 @@ public sealed record PirepUpdate
     /// <c>"TAX"</c>, <c>"TOF"</c>, <c>"TEN"</c>, <c>"APP"</c>, <c>"FIN"</c>).
     /// </summary>
     public string? Status { get; init; }
-    public int? FlightTime { get; init; }
-    public double? Distance { get; init; }
-    public double? FuelUsed { get; init; }
-    public double? BlockFuel { get; init; }
+    public int? FlightTime { get; set; }
+    public double? Distance { get; set; }
+    public double? FuelUsed { get; set; }
+    public double? BlockFuel { get; set; }
     public double? Level { get; init; }
     /// <summary>
     /// Null means "leave unchanged", so zero is a real value here, not an absent one.
     /// </summary>
-    public double? LandingRate { get; init; }
-    public int? Score { get; init; }
-    public DateTime? BlockOffTime { get; init; }
+    public double? LandingRate { get; set; }
+    public int? Score { get; set; }
+    public DateTime? BlockOffTime { get; set; }
     public DateTime? BlockOnTime { get; init; }
     /// <summary>
     /// Unlike LogDto.CreatedAt, no timestamp is required; callers must set this explicitly to
