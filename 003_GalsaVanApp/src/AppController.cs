@@ -292,7 +292,7 @@ public sealed class AppController : IAsyncDisposable {
             Log($"{cmd}: {ex}");
             // An invalid key signs out only when no flight is running. Mid-flight, the session
             // keeps its state and the error is only shown.
-            if (ex.Kind == ApiErrorKind.Auth && _session == null) await SignOutAsync(keepError: true);
+            if (ex.Kind == ApiErrorKind.Auth && _session == null && _api != null) await SignOutAsync(keepError: true);
         }
         catch (Exception ex) {
             _error = "Something went wrong: " + ex.Message;

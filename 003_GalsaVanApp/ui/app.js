@@ -38,6 +38,8 @@ function render(s) {
   if (s.chat) $('#unread').textContent = s.chat.unread;
   show('#cabinBtn', !!s.cabin);
   if (panel === 'chat' && !s.chat || panel === 'cabin' && !s.cabin) openPanel('');
+  // The panel opens below the bar, so the bar's buttons stay in reach.
+  document.body.style.setProperty('--top', $('.bar').offsetHeight + 'px');
 
   let b = '';
   if (s.error) b += `<div class="banner error"><span class="grow">${esc(s.error)}</span><button data-cmd="dismiss">Dismiss</button></div>`;

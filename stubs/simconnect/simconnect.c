@@ -12,9 +12,9 @@
  * The Win32 event handle passed to Open is not signalled: the client drains on its pump timeout.
  *
  * The flight script (see flight.csv) is a CSV of keyframes: a header "t,<SimVar>,<SimVar>,..."
- * then one row per keyframe, t in seconds. Values are linearly interpolated between keyframes,
- * except strings and discrete units ("bool", "number", "BCO16"), which hold the value of the
- * last keyframe reached. SimVars the script lacks read 0 (or "").
+ * then one row per keyframe, t in seconds; an empty cell repeats the keyframe before. Values are
+ * linearly interpolated between keyframes, except strings and discrete units ("bool", "number",
+ * "BCO16"), which hold the value of the last keyframe reached. SimVars the script lacks read 0.
  *   GALSAVAN_SIM_SCRIPT        path of the script to play (a name not found as given is looked
  *                              up beside this library). Unset: flight.csv beside this library is
  *                              read and the aircraft stays parked at its first keyframe.
@@ -108,7 +108,7 @@ static void load_script(void) {
         int n = split(strdup(l), &fields);
         if (!cols) { cols = fields; ncols = n; continue; }
         char **row = calloc(ncols, sizeof *row);
-        for (int i = 0; i < ncols; i++) row[i] = i < n ? fields[i] : "";
+        for (int i = 0; i < ncols; i++) row[i] = i < n && *fields[i] ? fields[i] : nrows ? cells[nrows - 1][i] : "";
         free(fields);
         kt = realloc(kt, (nrows + 1) * sizeof *kt);
         cells = realloc(cells, (nrows + 1) * sizeof *cells);

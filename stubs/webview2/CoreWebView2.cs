@@ -40,7 +40,7 @@ public sealed class CoreWebView2NewWindowRequestedEventArgs : EventArgs
     public bool Handled { get; set; }
 }
 
-public sealed class CoreWebView2 : IDisposable
+public sealed class CoreWebView2
 {
     private readonly Func<Action, bool> _onUiThread;
     private readonly HttpListener _listener = new();
@@ -49,7 +49,7 @@ public sealed class CoreWebView2 : IDisposable
     private string? _folder;
 
     /// <summary>Loopback port from GALSAVAN_UI_PORT, else 8091.</summary>
-    private readonly int Port = int.TryParse(Environment.GetEnvironmentVariable("GALSAVAN_UI_PORT"), out var p) ? p : 8091;
+    private readonly int _port = int.TryParse(Environment.GetEnvironmentVariable("GALSAVAN_UI_PORT"), out var p) ? p : 8091;
     public CoreWebView2Settings Settings { get; } = new();
 
     public event EventHandler<CoreWebView2WebMessageReceivedEventArgs>? WebMessageReceived;
@@ -59,7 +59,7 @@ public sealed class CoreWebView2 : IDisposable
     internal CoreWebView2(Func<Action, bool> onUiThread)
     {
         _onUiThread = onUiThread;
-        _listener.Prefixes.Add($"http://127.0.0.1:{Port}/");
+        _listener.Prefixes.Add($"http://127.0.0.1:{_port}/");
         _listener.Start();
         new Thread(Serve) { IsBackground = true, Name = "webview2 stand-in" }.Start();
     }
@@ -72,7 +72,7 @@ public sealed class CoreWebView2 : IDisposable
     {
         var u = new Uri(uri);
         _folder = _hosts.TryGetValue(u.Host, out var f) ? f : null;
-        Console.WriteLine($"UI: http://127.0.0.1:{Port}{u.PathAndQuery}");
+        Console.WriteLine($"UI: http://127.0.0.1:{_port}{u.PathAndQuery}");
     }
 
     /// <summary>Sent to every page connected to the event stream; pages not connected miss it, as before a real page loads.</summary>
@@ -81,7 +81,8 @@ public sealed class CoreWebView2 : IDisposable
         lock (_clients) foreach (var c in _clients) c.TryAdd(webMessageAsJson);
     }
 
-    public void Dispose()
+    /// <summary>Called when the control is disposed: the port is closed and the event streams end.</summary>
+    internal void Stop()
     {
         try { _listener.Close(); } catch { }
         lock (_clients) foreach (var c in _clients) c.CompleteAdding();

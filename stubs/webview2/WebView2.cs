@@ -22,7 +22,7 @@ public class WebView2 : Control
 
     protected override void Dispose(bool disposing)
     {
-        if (disposing) CoreWebView2?.Dispose();
+        if (disposing) CoreWebView2?.Stop();
         base.Dispose(disposing);
     }
 }

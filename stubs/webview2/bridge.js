@@ -1,8 +1,10 @@
 // Stands in for the WebView2 control's window.chrome.webview: posts to the loopback stand-in and
 // delivers what PostWebMessageAsJson sends as 'message' events (server-sent events).
 (function () {
-  var target = new EventTarget(), queue = Promise.resolve();
-  var base = '/__webview2/';
+  var target = new EventTarget(), base = '/__webview2/';
+  var events = new EventSource(base + 'events');
+  // Posts wait for the event stream, so the answer to the first one is not missed.
+  var queue = new Promise(function (r) { events.addEventListener('open', r, { once: true }); });
   window.chrome = window.chrome || {};
   window.chrome.webview = {
     postMessage: function (m) {
@@ -12,7 +14,7 @@
     addEventListener: target.addEventListener.bind(target),
     removeEventListener: target.removeEventListener.bind(target)
   };
-  new EventSource(base + 'events').onmessage = function (e) {
+  events.onmessage = function (e) {
     target.dispatchEvent(new MessageEvent('message', { data: JSON.parse(e.data) }));
   };
   // New windows go to the host first (NewWindowRequested); the page opens them only if it did not handle them.

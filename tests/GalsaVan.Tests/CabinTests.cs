@@ -87,11 +87,18 @@ public class CabinTests
         cabin.Fire("CaptainWelcome", 61, "manual");
         cabin.Fire("BoardingMusic", 62, "manual");
         Assert.Equal(new[] { "say CaptainWelcome", "music BoardingMusic" }, player.Calls);
+        Assert.Equal(new[] { "CaptainWelcome", "BoardingMusic" }, cabin.Played);
 
-        // What came due while Auto was off (ArmDoors at 70) is not played late once it is on again.
-        cabin.Auto = true;
-        for (double t = 65; t <= 75; t += 5) Feed(cabin, t);
-        Assert.Equal(2, player.Calls.Count);
+        // Switched off while announcements are waiting (CaptainWelcome at 38, ArmDoors at 70):
+        // they are dropped, not played late once it is back on.
+        var other = new Recorder();
+        var again = Engine(other);
+        for (double t = 0; t <= 30; t += 5) Feed(again, t, door: t < 30);
+        again.Auto = false;
+        Feed(again, 35);
+        again.Auto = true;
+        for (double t = 40; t <= 80; t += 5) Feed(again, t);
+        Assert.Equal("say BoardingComplete", other.Calls[^1]);
     }
 
     [Fact]

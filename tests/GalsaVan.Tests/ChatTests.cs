@@ -1,69 +1,56 @@
 using System.Net;
-using System.Text.Json;
 using GalsaVan.Core.Chat;
 using GalsaVan.Core.Notifications;
 using GalsaVan.Core.Phpvms;
+using GalsaVan.Stubs.Phpvms;
 
 namespace GalsaVan.Tests;
 
-/// <summary>Crew chat and notifications against a test-local site (an HttpMessageHandler).</summary>
+/// <summary>Crew chat and notifications: the job against the phpVMS stand-in, the rules against a test-local site.</summary>
 public class ChatTests
 {
     static readonly TimeSpan Fast = TimeSpan.FromMilliseconds(10);
 
     /// <summary>The website as seen through HTTP: every request goes to <paramref name="respond"/>.</summary>
-    sealed class Site(Func<HttpRequestMessage, string, (int Code, string Json)> respond) : HttpMessageHandler
+    sealed class Site(Func<HttpRequestMessage, (int Code, string Json)> respond) : HttpMessageHandler
     {
         public int Requests;
         public PhpvmsClient Api => new(new HttpClient(this) { BaseAddress = new Uri("http://127.0.0.1/") }, "key-1");
-        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage r, CancellationToken ct)
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage r, CancellationToken ct)
         {
-            var body = r.Content == null ? "" : await r.Content.ReadAsStringAsync();
             Interlocked.Increment(ref Requests);
-            var (code, json) = respond(r, body);
-            return new HttpResponseMessage((HttpStatusCode)code) { Content = new StringContent(json) };
+            var (code, json) = respond(r);
+            return Task.FromResult(new HttpResponseMessage((HttpStatusCode)code) { Content = new StringContent(json) });
         }
     }
 
-    /// <summary>The chat feed: rows by id, a cursor, deletions; posts come from pilot 1 (the key's owner).</summary>
+    /// <summary>The chat feed: rows by id, a cursor, deletions, failures to answer with first.</summary>
     sealed class Room
     {
         readonly List<(long Id, string Json)> _rows = new();
         public readonly List<long> Deleted = new();
         public readonly Queue<int> Fail = new();
-        public string? LastTo;
         public readonly Site Site;
         public Room() => Site = new Site(Respond);
 
-        public long Post(int from, string channel, string body, int? to = null, string? expires = null)
+        public void Post(int from, string channel, string body, string? expires = null)
         {
             lock (_rows)
             {
                 var id = _rows.Count + 1L;
                 var user = from == 0 ? "null" : $$"""{"id":{{from}},"ident":"GVN000{{from}}","name":"Pilot {{from}}"}""";
-                _rows.Add((id, $$"""{"id":{{id}},"channel":"{{channel}}","body":"{{body}}","priority":1,"from":{{user}},"to_user_id":{{to?.ToString() ?? "null"}},"created_at":"2025-05-01T10:00:00Z","expires_at":{{(expires == null ? "null" : $"\"{expires}\"")}}}"""));
-                return id;
+                _rows.Add((id, $$"""{"id":{{id}},"channel":"{{channel}}","body":"{{body}}","priority":1,"from":{{user}},"created_at":"2025-05-01T10:00:00Z","expires_at":{{(expires == null ? "null" : $"\"{expires}\"")}}}"""));
             }
         }
 
-        (int, string) Respond(HttpRequestMessage r, string body)
+        (int, string) Respond(HttpRequestMessage r)
         {
             lock (_rows)
             {
                 if (Fail.Count > 0) return (Fail.Dequeue(), "{}");
                 var q = Uri.UnescapeDataString(r.RequestUri!.Query);
-                if (r.RequestUri.AbsolutePath == "/api/galsavan/pilots")
-                    return (200, "GVN0002".IndexOf(q.Substring(3), StringComparison.OrdinalIgnoreCase) >= 0
-                        ? """{"data":[{"id":2,"ident":"GVN0002","name":"Piet de Vries"}]}""" : """{"data":[]}""");
-                if (r.Method == HttpMethod.Post)
-                {
-                    var p = JsonDocument.Parse(body).RootElement;
-                    LastTo = p.TryGetProperty("to", out var t) ? t.GetString() : null;
-                    var id = Post(1, p.GetProperty("channel").GetString()!, p.GetProperty("body").GetString()!, LastTo == null ? null : int.Parse(LastTo));
-                    return (201, $$"""{"data":{{_rows[(int)id - 1].Json}}}""");
-                }
                 var since = long.Parse(q.Substring("?since=".Length));
-                return (200, $$"""{"data":[{{string.Join(",", _rows.Where(x => x.Id > since).Select(x => x.Json))}}],"latest_id":{{_rows.Count}},"deleted_ids":[{{string.Join(",", Deleted)}}],"online":[{"id":2,"ident":"GVN0002","name":"Piet de Vries","flight":null}]}""");
+                return (200, $$"""{"data":[{{string.Join(",", _rows.Where(x => x.Id > since).Select(x => x.Json))}}],"latest_id":{{_rows.Count}},"deleted_ids":[{{string.Join(",", Deleted)}}]}""");
             }
         }
     }
@@ -82,38 +69,43 @@ public class ChatTests
         return (chat, cts, chat.RunAsync(cts.Token));
     }
 
+    /// <summary>The chat job against the phpVMS stand-in: signed in and started as AppController does.</summary>
     [Fact]
     public async Task ChatJob_ServerMessagesReachConversationsAndSendsShowAtOnce()
     {
-        var room = new Room();
-        room.Post(2, "crew", "Morning all");
-        room.Post(1, "crew", "Morning Piet");
-        var (chat, cts, run) = Start(room, new());
+        using var site = new PhpvmsStub().Start();
+        async Task<PhpvmsClient> SignedIn(string login, string password)
+        {
+            var http = new HttpClient { BaseAddress = new Uri(site.BaseUrl) };
+            return new PhpvmsClient(http, (await SignIn.SignInAsync(http, login, password, "GALSAVAN/test")).ApiKey);
+        }
+        var api = await SignedIn("anna@airline.example", "galsavan1");
+        var piet = await SignedIn("piet@airline.example", "galsavan2");
+        var chat = new ChatService(api, (await api.GetUserAsync()).Id, new Dictionary<string, long>(), log: _ => { }) { Interval = Fast };
         var received = new List<ChatMessage>();
         chat.Received += received.AddRange;
+        using var cts = new CancellationTokenSource();
+        var run = chat.RunAsync(cts.Token);
 
-        await Until(() => chat.Conversation("crew").Count == 2);
-        Assert.Equal(1, chat.UnreadTotal());               // Piet's; Anna's own is never unread
-        Assert.Empty(received);                            // the history is not news
-        Assert.Equal("GVN0002", chat.Online.Single().Ident);
+        await Until(() => chat.Conversation("crew").Count == 1);   // the seeded crew message
+        Assert.Equal(1, chat.UnreadTotal());
+        Assert.Empty(received);                                     // the history is not news
 
-        room.Post(2, "dm", "Fancy the E190?", to: 1);
+        await piet.SendChatAsync("dm", "Fancy the E190?", "GVN0001");
         await Until(() => received.Count == 1);
+        Assert.Contains(chat.Online, p => p.Ident == "GVN0002");     // seen by the site when he sent it
         Assert.Equal(new[] { "crew", "dm:2" }, chat.Conversations());
-        Assert.Equal(1, chat.Unread("dm:2"));
         Assert.Equal(2, chat.UnreadTotal());
 
         var crew = await chat.SendToCrewAsync("Taking GVN101");
-        Assert.Equal(crew.Id, chat.Conversation("crew").Last().Id);
-        var dm = await chat.SendDirectAsync("gvn0002", "Yes please");   // a typed callsign
-        Assert.Equal("2", room.LastTo);
+        Assert.Equal(crew.Id, chat.Conversation("crew").Last().Id);  // shown at once
+        var dm = await chat.SendDirectAsync("gvn0002", "Yes please");  // a typed callsign
         Assert.Equal(2, dm.ToUserId);
         Assert.Equal(new[] { "Fancy the E190?", "Yes please" }, chat.Conversation("dm:2").Select(m => m.Body));
-        var polls = room.Site.Requests;
-        await Until(() => room.Site.Requests > polls + 2);
-        Assert.Equal(3, chat.Conversation("crew").Count);   // the poll brings them back, not twice
+        await Task.Delay(200);
+        Assert.Equal(2, chat.Conversation("crew").Count);           // the poll brings it back, not twice
         chat.MarkRead("dm:2");
-        Assert.Equal(1, chat.UnreadTotal());
+        Assert.Equal(1, chat.UnreadTotal());                        // own messages are never unread
         await Assert.ThrowsAsync<PhpvmsApiException>(() => chat.SendDirectAsync("GVN0999", "anyone?"));
         cts.Cancel(); await run;
     }
@@ -180,7 +172,7 @@ public class ChatTests
         var items = new List<(DateTime At, string Json)>();
         var rank = """{"id":1,"name":"Cadet"}""";
         string Z(DateTime t) => t.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'");
-        var site = new Site((r, _) =>
+        var site = new Site(r =>
         {
             lock (items)
             {

@@ -38,9 +38,9 @@ public sealed class CabinEngine
         // With Auto off the tracker still advances, but what it asks for is dropped, so turning
         // Auto on later never plays old announcements.
         if (!Auto) { _pending.Clear(); return; }
-        foreach (var a in actions) _pending.Add((x.T, a.Type));
+        foreach (var a in actions) _pending.Add((x.T + a.Delay, a.Type));
         if (Tracker.Music == MusicCommand.Start) Fire("BoardingMusic", x.T, "auto");
-        else if (Tracker.Music == MusicCommand.Stop) _player.StopMusic();
+        
         foreach (var due in _pending.Where(p => p.At <= x.T).OrderBy(p => p.At).ToList())
         {
             _pending.Remove(due);

@@ -4,7 +4,6 @@ using Microsoft.Data.Sqlite;
 
 namespace GalsaVan.Core.Queue
 {
-    /// <summary>Which queue a payload belongs to / where it's sent.</summary>
     public sealed record OutboxItem(long Seq, string PirepId, OutboxKind Kind, string Payload);
 
     /// <summary>
