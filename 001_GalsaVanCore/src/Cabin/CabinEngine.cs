@@ -40,7 +40,7 @@ public sealed class CabinEngine
         if (!Auto) { _pending.Clear(); return; }
         foreach (var a in actions) _pending.Add((x.T + a.Delay, a.Type));
         if (Tracker.Music == MusicCommand.Start) Fire("BoardingMusic", x.T, "auto");
-        
+        else if (Tracker.Music == MusicCommand.Stop) _player.StopMusic();
         foreach (var due in _pending.Where(p => p.At <= x.T).OrderBy(p => p.At).ToList())
         {
             _pending.Remove(due);

@@ -71,8 +71,7 @@ public sealed class Uplink
     {
         while (!ct.IsCancellationRequested && !Stopped)
         {
-            await StepAsync(force: false, ct);
-            try { await Task.Delay(TimeSpan.FromSeconds(1), _time, ct); } catch (OperationCanceledException) { break; }
+            try { await StepAsync(force: false, ct); await Task.Delay(TimeSpan.FromSeconds(1), _time, ct); } catch (OperationCanceledException) { break; }
         }
     }
 
