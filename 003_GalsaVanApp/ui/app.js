@@ -101,7 +101,7 @@ function flying(f) {
     ${ot ? `<span class="${ot.late > 5 ? 'bad' : 'ok'}">${esc(ot.text)}${ot.actual ? '' : ' (est.)'}</span>` : ''}</div>
     <div class="muted">${esc(or(f.depName, f.depIcao))} → ${esc(or(f.arrName, f.divertedTo))}${f.altIcao ? ' · alternate ' + esc(f.altIcao) : ''} · ${esc(f.aircraft)}</div>
     <div class="phases">${PHASES.map(([k, n]) => `<span class="${k === cur ? 'now' : f.times[k] ? 'done' : ''}">${n}${f.times[k] ? ' ' + esc(f.times[k]) : ''}</span>`).join('')}</div>
-    ${f.stuck || f.pending ? `<div class="small ${f.stuck ? 'warn' : 'muted'}">${f.stuck ? 'Can’t reach ELVIVEX, retrying. ' : ''}${f.pending} update(s) waiting to send.</div>` : ''}
+    ${f.stuck || f.pending ? `<div class="small ${f.stuck ? 'warn' : 'muted'}">${f.stuck ? 'Can’t reach the airline site, retrying. ' : ''}${f.pending} update(s) waiting to send.</div>` : ''}
     ${f.stoppedBy ? `<div class="bad small">Live updates stopped: ${esc(f.stoppedBy)}</div>` : ''}`);
   const t = f.telemetry, x = f.flight;
   html('#flMain', (t ? kv([['Altitude', num(t.altitude) + ' ft'], ['Ground speed', num(t.gs) + ' kt'], ['Vertical', num(t.vs) + ' fpm'], ['Fuel', num(t.fuel) + ' lbs'],
@@ -115,7 +115,7 @@ function flying(f) {
     ['Centerline', has(l.centerlineFt) ? num(l.centerlineFt) + ' ft off' : null], ['Threshold height', has(l.crossingHeightFt) ? num(l.crossingHeightFt) + ' ft' : null]])}</div>` : '');
   show('#fileForm', f.readyToFile && !f.done);
   show('#divertForm', !f.done);
-  html('#flDone', f.done ? `<div class="card"><h3 class="ok">PIREP filed</h3><p><a href="${esc(f.done.url)}" target="_blank">View PIREP ${esc(f.done.id)} on ELVIVEX</a></p>
+  html('#flDone', f.done ? `<div class="card"><h3 class="ok">PIREP filed</h3><p><a href="${esc(f.done.url)}" target="_blank">View PIREP ${esc(f.done.id)} on the airline site</a></p>
     <button class="primary" data-cmd="done">Done</button></div>` : '');
   html('#flEvents', '<h3>Events</h3><div class="events">' + f.events.map(e => `<div><span class="muted">${esc(e.t)}</span> ${esc(e.log)}</div>`).join('') + '</div>');
   map(f);
@@ -183,7 +183,7 @@ function settings(s) {
     <h3>GALSAVAN ${esc(s.version)}</h3>
     ${s.updatable ? `<div class="row"><button data-cmd="updateNow"${s.updateStatus === 'checking' || s.updateStatus === 'restarting' ? ' disabled' : ''}>Update now</button>
       <span class="muted">${esc({ checking: 'Checking…', latest: 'You have the latest version.', failed: 'Couldn’t check for updates.', restarting: 'Restarting…' }[s.updateStatus] || '')}</span></div>` : ''}
-    <div class="row" style="margin-top:8px"><button data-cmd="openSite" data-path="">ELVIVEX website</button><button data-cmd="openLogs">Open logs</button>
+    <div class="row" style="margin-top:8px"><button data-cmd="openSite" data-path="">Airline website</button><button data-cmd="openLogs">Open logs</button>
     ${s.pilot ? '<button class="danger" data-cmd="signout">Sign out</button>' : ''}</div>`);
   $('#settings select').value = st.audioDevice;
 }

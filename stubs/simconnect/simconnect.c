@@ -201,8 +201,8 @@ int SimConnect_Open(void **phSimConnect, const char *szName, void *hWnd, unsigne
     h->next_tick = now_s();
     /* SIMCONNECT_RECV_OPEN: 256-byte application name, application and SimConnect versions. */
     unsigned char *b = queue(h, 2, 296);
-    strcpy((char *)b, "KittyHawk");
-    uint32_t v[8] = {11, 0, 282174, 999, 11, 0, 62651, 3};
+    strcpy((char *)b, "MSFS stand-in");
+    uint32_t v[8] = {1, 0, 0, 0, 1, 0, 0, 0};
     memcpy(b + 256, v, sizeof v);
     *phSimConnect = h;
     return S_OK;

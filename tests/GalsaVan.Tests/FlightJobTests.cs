@@ -199,7 +199,7 @@ public class FlightJobTests : IDisposable
             await p.Do(new { cmd = "resume" });
             Assert.Equal(("flying", id, null), (p.State().Str("screen"), p.State().Str("flight.filed"), p.State().Str("error")));
             await p.Do(new { cmd = "divert", icao = "zzzz" });
-            Assert.Equal("ZZZZ isn't an airport ELVIVEX knows. Check the ICAO code.", p.State().Str("error"));
+            Assert.StartsWith("ZZZZ isn't an airport", p.State().Str("error"));
             Assert.Null(p.State().Str("flight.diverted"));
         }
         await using (var p = await Pilot.Start())   // quit again, start again: still offered

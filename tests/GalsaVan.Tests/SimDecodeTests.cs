@@ -66,10 +66,10 @@ public class SimDecodeTests
     {
         var open = Assert.IsType<SimOpen>(Dispatch.Parse(Packet(2, 308, b =>
         {
-            S(b, 12, "KittyHawk");
+            S(b, 12, "MSFS stand-in");
             for (int i = 0; i < 8; i++) U(b, 268 + 4 * i, (uint)(i + 1));
         })));
-        Assert.Equal(("KittyHawk", "1.2.3.4", "5.6.7.8"), (open.AppName, open.AppVersion, open.SimConnectVersion));
+        Assert.Equal(("MSFS stand-in", "1.2.3.4", "5.6.7.8"), (open.AppName, open.AppVersion, open.SimConnectVersion));
 
         var ex = Assert.IsType<SimException>(Dispatch.Parse(Packet(1, 24, b => { U(b, 12, 7); U(b, 16, 42); U(b, 20, 1); })));
         Assert.Equal(("NAME_UNRECOGNIZED", 42u, 1u), (ex.Name, ex.SendId, ex.Index));
