@@ -106,7 +106,8 @@ public class ChatTests
         Assert.Equal(2, chat.Conversation("crew").Count);           // the poll brings it back, not twice
         chat.MarkRead("dm:2");
         Assert.Equal(1, chat.UnreadTotal());                        // own messages are never unread
-        await Assert.ThrowsAsync<PhpvmsApiException>(() => chat.SendDirectAsync("GVN0999", "anyone?"));
+        var unknown = await Assert.ThrowsAsync<PhpvmsApiException>(() => chat.SendDirectAsync("NOBODY", "anyone?"));
+        Assert.Equal("No pilot NOBODY.", SignIn.UserMessage(unknown));   // what the page shows
         cts.Cancel(); await run;
     }
 

@@ -146,7 +146,7 @@ public sealed class ChatService
             var found = await _api.SearchPilotsAsync(to?.Trim() ?? "", ct);
             var pilot = found.FirstOrDefault(p => string.Equals(p.Ident, to?.Trim(), StringComparison.OrdinalIgnoreCase))
                 ?? (found.Count == 1 ? found[0] : null)
-                ?? throw new PhpvmsApiException(ApiErrorKind.Invalid, $"No pilot {to}.");
+                ?? throw new PhpvmsApiException(ApiErrorKind.Invalid, $"No pilot {to}.", detail: $"No pilot {to}.");
             id = pilot.Id;
         }
         return Add(await _api.SendChatAsync(ChatChannel.Direct, body, id.ToString(), ct));
@@ -155,7 +155,7 @@ public sealed class ChatService
     /// <summary>Shows a sent message at once; the next poll brings it again and finds it known.</summary>
     private ChatMessage Add(ChatMessage? m)
     {
-        if (m == null) throw new PhpvmsApiException(ApiErrorKind.Invalid, "chat: the server returned no message");
+        if (m == null) throw new PhpvmsApiException(ApiErrorKind.Invalid, "chat: the server returned no message", detail: "chat: the server returned no message");
         lock (_lock) _messages[m.Id] = m;
         return m;
     }
