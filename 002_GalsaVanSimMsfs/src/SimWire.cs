@@ -5,7 +5,7 @@ using System.Text;
 namespace GalsaVan.Sim.Msfs;
 
 /// <summary>
-/// Codes 13 to 15 and any unknown value are named EXCEPTION_ plus the number.
+/// Codes 13 to 19 and any unknown value are named EXCEPTION_ plus the number.
 /// </summary>
 public sealed record SimException(uint Code, uint SendId, uint Index) : SimMessage
 {
@@ -25,18 +25,18 @@ public sealed record SimException(uint Code, uint SendId, uint Index) : SimMessa
         10 => "TOO_MANY_MAPS",
         11 => "TOO_MANY_OBJECTS",
         12 => "TOO_MANY_REQUESTS",
-        16 => "DATA_ERROR",
-        17 => "INVALID_ARRAY",
-        18 => "CREATE_OBJECT_FAILED",
-        19 => "LOAD_FLIGHTPLAN_FAILED",
-        20 => "OPERATION_INVALID_FOR_OBJECT_TYPE",
-        21 => "ILLEGAL_OPERATION",
-        22 => "ALREADY_SUBSCRIBED",
-        23 => "INVALID_ENUM",
-        24 => "DEFINITION_ERROR",
-        25 => "DUPLICATE_ID",
-        26 => "DATUM_ID",
-        27 => "OUT_OF_BOUNDS",
+        20 => "DATA_ERROR",
+        21 => "INVALID_ARRAY",
+        22 => "CREATE_OBJECT_FAILED",
+        23 => "LOAD_FLIGHTPLAN_FAILED",
+        24 => "OPERATION_INVALID_FOR_OBJECT_TYPE",
+        25 => "ILLEGAL_OPERATION",
+        26 => "ALREADY_SUBSCRIBED",
+        27 => "INVALID_ENUM",
+        28 => "DEFINITION_ERROR",
+        29 => "DUPLICATE_ID",
+        30 => "DATUM_ID",
+        31 => "OUT_OF_BOUNDS",
         _ => $"EXCEPTION_{Code}",
     };
 }

@@ -629,7 +629,7 @@ public sealed class AppController : IAsyncDisposable {
         WireSession(session);
         // _resume is cleared even if resuming throws, so a failed attempt isn't offered again in a
         // loop.
-        try { await session.ResumeAsync(pirepId, saved.Engine!, logs: saved.Logs); }
+        try { await session.ResumeAsync(pirepId, saved.Engine!, logs: saved.Logs, prefile: saved.Prefile); }
         finally { _resume = null; }
         lock (_flightLog) _flightLog.InsertRange(0, session.Logs.Select(l => new { t = l.CreatedAt.ToString("HH:mm"), log = l.Log }));
         foreach (var icao in new[] { saved.Plan!.Departure, saved.Plan.Arrival, saved.Plan.Alternate })
@@ -1197,7 +1197,7 @@ public sealed class AppController : IAsyncDisposable {
                 landing = r.Landing?.ToString("HH:mm") + (r.Landing != null ? "z" : ""),
                 arrTime = r.BlockOn?.ToString("HH:mm") + (r.BlockOn != null ? "z" : ""),
                 blockMinutes = r.BlockOff is { } off && r.BlockOn is { } on ? (int?)(on - off).TotalMinutes : null,
-                flightMinutes = r.BlockOff is { } offT && r.Takeoff is { } tk ? (int?)(tk - offT).TotalMinutes : null,
+                flightMinutes = r.Takeoff is { } tk && r.Landing is { } ldT ? (int?)(ldT - tk).TotalMinutes : null,
                 landDownMinutes = r.Landing is { } ld && r.BlockOn is { } bo ? (int?)(bo - ld).TotalMinutes : null,
                 distanceNm = Math.Round(r.DistanceNm),
                 fuelUsed = r.BlockFuel is { } a && r.BlockOnFuel is { } b ? (double?)Math.Round(a - b) : null,

@@ -32,10 +32,13 @@ public sealed class CabinAudio : ICabinPlayer, IDisposable
     private volatile bool _skip;
 
     private WaveOutEvent? _musicOut;
+    private VorbisWaveReader? _musicFile;
     private VolumeSampleProvider? _musicVol;
     private float _musicLevel;
     private volatile bool _announcing;
     private Timer? _fade;
+    /// <summary>Held by StartMusic and by the fade's ticks, which run on a pool thread.</summary>
+    private readonly object _music = new();
 
     /// <summary>Output device names.</summary>
     public static IReadOnlyList<string> OutputDevices()
@@ -93,13 +96,14 @@ public sealed class CabinAudio : ICabinPlayer, IDisposable
 
     public void StartMusic(Clip clip)
     {
+        lock (_music)
         try
         {
             _fade?.Dispose();
             _fade = null;
             // Any previous track is stopped at once, without a fade, before the new one opens.
             StopMusicNow();
-            var file = new LoopingProvider(new VorbisWaveReader(clip.Path));
+            var file = new LoopingProvider(_musicFile = new VorbisWaveReader(clip.Path));
             // Starts silent; ApplyMusicVolume then sets the real level, ducked if an announcement
             // is already playing.
             _musicVol = new VolumeSampleProvider(file) { Volume = 0f };
@@ -120,28 +124,38 @@ public sealed class CabinAudio : ICabinPlayer, IDisposable
         // dropping the level by a sixtieth of where the fade started.
         int steps = Math.Max(1, fadeMs / 100);
         int n = 0;
-        _fade?.Dispose();
-        _fade = new Timer(_ =>
+        Timer? fade = null;
+        lock (_music)
         {
-            // Linear ramp from the level at fade start: step 30 of 60 leaves half of it, and the
-            // last step reaches zero before the output is stopped.
-            _musicLevel = startLevel * (1f - (float)++n / steps);
-            ApplyMusicVolume();
-            if (n >= steps) { _fade?.Dispose(); _fade = null; StopMusicNow(); }
-        }, null, 100, 100);
+            _fade?.Dispose();
+            _fade = fade = new Timer(_ =>
+            {
+                lock (_music)
+                {
+                    // A tick still pending after StartMusic or another StopMusic replaced this fade
+                    // leaves the newer music alone.
+                    if (_fade != fade) return;
+                    // Linear ramp from the level at fade start: step 30 of 60 leaves half of it,
+                    // and the last step reaches zero before the output is stopped.
+                    _musicLevel = startLevel * (1f - (float)++n / steps);
+                    ApplyMusicVolume();
+                    if (n >= steps) { fade.Dispose(); _fade = null; StopMusicNow(); }
+                }
+            }, null, 100, 100);
+        }
     }
 
     private void StopMusicNow()
     {
-        _musicOut?.Stop(); _musicOut?.Dispose();
-        _musicOut = null; _musicVol = null;
+        _musicOut?.Stop(); _musicOut?.Dispose(); _musicFile?.Dispose();
+        _musicOut = null; _musicFile = null; _musicVol = null;
     }
 
     private void ApplyMusicVolume()
     {
         // Ducking scales the stored level rather than overwriting it, so lifting the duck restores
         // the music exactly; at 0.6 music and 0.2 duck it plays at 0.12.
-        if (_musicVol != null) _musicVol.Volume = Math.Max(0, _musicLevel * (_announcing ? Duck : 1f));
+        if (_musicVol is { } music) music.Volume = Math.Max(0, _musicLevel * (_announcing ? Duck : 1f));
     }
 
     private void Run()

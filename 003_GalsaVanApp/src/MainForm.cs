@@ -17,6 +17,7 @@ public sealed class MainForm : Form
     /// A link given before the controller exists; opened once InitAsync has created it.
     /// </summary>
     private string? _pendingLink;
+    private bool _closing;
 
     public MainForm(string? link = null)
     {
@@ -34,13 +35,17 @@ public sealed class MainForm : Form
         Controls.Add(_web);
         // Async void handler: exceptions that escape InitAsync are not observed by the caller.
         Load += async (_, _) => await InitAsync();
-        // The form does not wait for this handler; the controller's disposal continues after
-        // closing has already gone on.
-        FormClosing += async (_, _) =>
+        // The first close is called off until the controller has finished its cleanup; then the
+        // window closes for real.
+        FormClosing += async (_, e) =>
         {
+            if (_closing) return;
             _tick.Stop();
             _tray.Visible = false;
-            if (_app != null) await _app.DisposeAsync();
+            if (_app == null) return;
+            e.Cancel = true; _closing = true;
+            await _app.DisposeAsync();
+            Close();
         };
     }
 

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Net;
 using GalsaVan.Core.Chat;
 using GalsaVan.Core.Notifications;
@@ -172,12 +173,12 @@ public class ChatTests
         now = now.AddTicks(-(now.Ticks % TimeSpan.TicksPerSecond));
         var items = new List<(DateTime At, string Json)>();
         var rank = """{"id":1,"name":"Cadet"}""";
-        string Z(DateTime t) => t.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'");
+        string Z(DateTime t) => t.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture);
         var site = new Site(r =>
         {
             lock (items)
             {
-                var since = DateTime.Parse(Uri.UnescapeDataString(r.RequestUri!.Query).Substring(7), null, System.Globalization.DateTimeStyles.AdjustToUniversal);
+                var since = DateTime.Parse(Uri.UnescapeDataString(r.RequestUri!.Query).Substring(7), CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal);
                 now = now.AddMinutes(1);
                 return (200, $$"""{"data":[{{string.Join(",", items.Where(i => i.At > since).Select(i => i.Json))}}],"rank":{{rank}},"now":"{{Z(now)}}"}""");
             }
@@ -191,7 +192,10 @@ public class ChatTests
             var n = new NotificationService(site.Api, savedSince, savedRank) { Interval = Fast };
             n.Notified += x => { notices.Add(x.Title); (savedSince, savedRank) = (n.Position.Since, n.Position.RankId); };
             var cts = new CancellationTokenSource();
-            return (n, cts, n.RunAsync(cts.Token));
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("th-TH");   // a Buddhist-era calendar, kept by the loop
+            try { return (n, cts, n.RunAsync(cts.Token)); }
+            finally { CultureInfo.CurrentCulture = culture; }
         }
 
         var (_, cts, run) = Start();

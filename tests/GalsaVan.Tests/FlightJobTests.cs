@@ -198,6 +198,7 @@ public class FlightJobTests : IDisposable
             Assert.Equal(("GVN101", "EHRD", "ENR"), (p.State().Str("dispatch.resume.ident"), p.State().Str("dispatch.resume.arr"), p.State().Str("dispatch.resume.status")));
             await p.Do(new { cmd = "resume" });
             Assert.Equal(("flying", id, null), (p.State().Str("screen"), p.State().Str("flight.filed"), p.State().Str("error")));
+            Assert.Null(p.State().Str("flight.flight.flightMinutes"));   // airborne time, takeoff to landing: not landed yet
             await p.Do(new { cmd = "divert", icao = "zzzz" });
             Assert.StartsWith("ZZZZ isn't an airport", p.State().Str("error"));
             Assert.Null(p.State().Str("flight.diverted"));

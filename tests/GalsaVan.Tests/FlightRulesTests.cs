@@ -75,6 +75,18 @@ public class FlightRulesTests
     }
 
     [Fact]
+    public void Runway_lines_with_an_unreadable_number_are_skipped_and_the_rest_still_load()
+    {
+        var db = RunwayDatabase.FromLines([
+            "airport,identA,latA,lonA,dispA,identB,latB,lonB,dispB,lengthFt,widthFt",
+            "EHRD,06,51.95140,4.42970,0,24,51.96220,4.45660,0,,148",
+            "EHAM,06,52.28790,4.73735,0,24,52.30417,4.77774,n/a,11483,148",
+            "EHEH,03,51.43890,5.36240,0,21,51.46130,5.38660,0,9843,148"]);
+        Assert.Equal(2, db.Count);
+        Assert.Equal("21", db.Analyze(51.455, 5.380, 213)?.Runway);
+    }
+
+    [Fact]
     public void Continuous_rule_waits_its_delay_restarts_after_a_clean_sample_and_keeps_its_cooldown()
     {
         var r = new RuleEngine(Rules);

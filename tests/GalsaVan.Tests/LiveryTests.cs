@@ -59,6 +59,8 @@ public class LiveryTests : IDisposable
         Assert.All(manager.Snapshot().Items, i => Assert.Equal("installed", i.State));
         Assert.Equal("idle", manager.Snapshot().Phase);
         Assert.NotNull(manager.Snapshot().LastCheck);
+        var zip = await new LiveryInstaller(new HttpClient(new ServeHandler(_served))).DownloadAsync(a320, _root, null, default);
+        Assert.Equal("gvn-a320.zip", Path.GetFileName(zip));   // the link's query is no part of the file name
 
         off.Add("B738");                                        // the pilot switches the 737 fleet off
         await manager.SyncAsync();
@@ -140,7 +142,7 @@ public class LiveryTests : IDisposable
             foreach (var file in new[] { "manifest.json", "layout.json", "texture/a.dds" })
                 using (var w = new StreamWriter(zip.CreateEntry($"pack/{package}/{file}").Open())) w.Write(file);
         var bytes = ms.ToArray();
-        var url = $"http://liveries.test/{package}.zip";
+        var url = $"http://liveries.test/{package}.zip?v=1";   // a versioned link
         _served[url] = bytes;
         using var sha = SHA256.Create();
         var hash = BitConverter.ToString(sha.ComputeHash(bytes)).Replace("-", "");

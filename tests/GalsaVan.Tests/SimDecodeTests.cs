@@ -73,6 +73,7 @@ public class SimDecodeTests
 
         var ex = Assert.IsType<SimException>(Dispatch.Parse(Packet(1, 24, b => { U(b, 12, 7); U(b, 16, 42); U(b, 20, 1); })));
         Assert.Equal(("NAME_UNRECOGNIZED", 42u, 1u), (ex.Name, ex.SendId, ex.Index));
+        Assert.Equal(("DATA_ERROR", "EXCEPTION_19", "OUT_OF_BOUNDS"), (new SimException(20, 0, 0).Name, new SimException(19, 0, 0).Name, new SimException(31, 0, 0).Name));
 
         var ev = Assert.IsType<SimEvent>(Dispatch.Parse(Packet(4, 24, b => { U(b, 12, 9); U(b, 16, 1); U(b, 20, 1); })));
         Assert.Equal((1u, 1u), (ev.EventId, ev.Data));

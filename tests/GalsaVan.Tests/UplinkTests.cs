@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Net;
 using GalsaVan.Core.Flight;
 using GalsaVan.Core.Phpvms;
@@ -81,9 +82,13 @@ public class UplinkTests : IDisposable
     {
         var s = new Server((path, body) => path.EndsWith("/positions") && body.Contains("\"lat\":99") ? (422, "{\"details\":\"bad lat\"}") : (200, Ok));
         var up = Link(s);
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("th-TH");   // a Buddhist-era calendar
         foreach (var lat in new[] { 1.0, 99, 2 }) up.QueuePosition(Pos(lat));
+        CultureInfo.CurrentCulture = culture;
 
         Assert.True(await up.FlushAsync(default));
+        Assert.Contains("\"created_at\":\"2025-05-01T10:00:00Z\"", s.Calls[0]);
         var posts = s.Calls.Where(c => c.Contains("/positions")).Select(c => string.Join(",", c.Split(new[] { "\"lat\":" }, StringSplitOptions.None).Skip(1).Select(x => x.Split(',')[0]))).ToList();
         Assert.Equal(["1,99,2", "1", "99", "2"], posts);
         Assert.Equal((0, 1), (up.Status.PendingPositions, up.Status.DeadLetters));

@@ -79,7 +79,7 @@ public sealed class FlightEngine
     }
 
     // ---------- formatting ----------
-    private static string Z(DateTime d) => d.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'");
+    private static string Z(DateTime d) => d.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture);
     /// <summary>
     /// Adding 0 turns a rounded -0 into +0, so small negatives such as -0.3 print as "0" and never
     /// as "-0".
@@ -339,8 +339,9 @@ public sealed class FlightEngine
             case "LAN":
                 CheckOverrun(r, t, now);
                 // Lifting above 100 ft after a landing is taken as a touch and go. The landing
-                // report stays, and Liftoff does not run again because Takeoff is already set.
-                if (!t.OnGround && t.AltitudeAglFt > 100) { Log(r, t, "Touch and go"); SetStatus(r, t, "ICL"); }
+                // report stays, and Liftoff does not run again because Takeoff is already set; as
+                // after a go-around, the next approach is scored and cruise detection starts fresh.
+                if (!t.OnGround && t.AltitudeAglFt > 100) { Log(r, t, "Touch and go"); _gateChecked = false; _since.Remove("level"); SetStatus(r, t, "ICL"); }
                 else if (t.OnGround && t.GroundSpeedKt < _s.TaxiInGsKt)
                 { TaxiIn = true; SetStatus(r, t, "TXI", "Taxiing in"); }
                 break;

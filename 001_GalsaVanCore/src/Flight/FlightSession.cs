@@ -64,7 +64,8 @@ public sealed class FlightSession : IAsyncDisposable
 
     /// <summary>Carry on from a flight whose state is in the database after a restart: the saved engine state, the same pirep, the queue.</summary>
         /// <param name="logs">The ACARS chatter so far, if the database has it.</param>
-    public async Task ResumeAsync(string pirepId, EngineSnapshot snapshot, UplinkOptions? options = null, CancellationToken ct = default, IEnumerable<LogDto>? logs = null)
+        /// <param name="prefile">The saved prefile request, kept so later saves still carry it.</param>
+    public async Task ResumeAsync(string pirepId, EngineSnapshot snapshot, UplinkOptions? options = null, CancellationToken ct = default, IEnumerable<LogDto>? logs = null, PrefileRequest? prefile = null)
     {
         var info = await _api.GetPirepAsync(pirepId, ct);
         // Only a pirep still in progress can be resumed; any other state clears the local saved
@@ -78,6 +79,7 @@ public sealed class FlightSession : IAsyncDisposable
         }
 
         PirepId = pirepId;
+        _prefile = prefile;
         Engine.Restore(snapshot);
         if (logs is not null)
             lock (_logs)
@@ -138,9 +140,9 @@ public sealed class FlightSession : IAsyncDisposable
     /// <summary>Feed a telemetry frame to the engine and queue what comes out. Ignored before the start and once filed.</summary>
     public void OnTelemetry(Telemetry t)
     {
-        // Frames arriving before StartAsync or ResumeAsync has built the uplink, or after filing,
-        // are dropped and never reach the engine.
-        if (Uplink is null || Filed) return;
+        // Frames arriving before StartAsync or ResumeAsync has built the uplink, or after filing
+        // or cancelling, are dropped and never reach the engine.
+        if (Uplink is null || Filed || _ended) return;
         if (!_filter.Check(t).ok) return;   // stale replay or teleport: keep the last good state
         _last = t;
         var result = Engine.Feed(t);

@@ -70,9 +70,10 @@ public sealed class RunwayDatabase
             var f = line.Split(',');
             double R(int i) => double.Parse(f[i], NumberStyles.Float, CultureInfo.InvariantCulture);
 
-            // A line needs at least 11 fields and a parseable latitude A. Only those two checks
-            // lead to a skip; R throws on any other field that does not parse.
-            if (f.Length < 11 || !double.TryParse(f[2], NumberStyles.Float, CultureInfo.InvariantCulture, out var lat))
+            // A line needs at least 11 fields and every numeric field must parse; any other line
+            // is skipped, so R never meets a field it cannot read.
+            if (f.Length < 11 || !double.TryParse(f[2], NumberStyles.Float, CultureInfo.InvariantCulture, out var lat)
+                || !new[] { 3, 4, 6, 7, 8, 9, 10 }.All(i => double.TryParse(f[i], NumberStyles.Float, CultureInfo.InvariantCulture, out _)))
                 continue;
 
             var len = R(9);

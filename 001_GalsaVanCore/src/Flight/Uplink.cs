@@ -136,11 +136,14 @@ public sealed class Uplink
             }
 
             // Only reached when every due send either succeeded or had its rejected rows
-            // dead-lettered; a transient failure skips the reset below.
+            // dead-lettered; a transient failure skips the reset below. The transient error is
+            // cleared here; a heartbeat rejection stays until a heartbeat goes through.
             if (_failures > 0)
+            {
                 _log($"uplink: recovered after {_failures} failed attempt(s)"); // evidence, not silence
+                _lastError = null;
+            }
             _failures = 0;
-            _lastError = null;
             _lastSuccess = now;
         }
         catch (PhpvmsApiException ex) when (ex.Kind is ApiErrorKind.Auth or ApiErrorKind.FlightGone)
@@ -165,7 +168,7 @@ public sealed class Uplink
         // Copied under the lock so SetSummary can swap the summary while the request is in flight;
         // the timestamp is stamped on the copy only.
         PirepUpdate s; lock (_summaryLock) s = _summary with { UpdatedAt = now.UtcDateTime };
-        try { await _api.UpdateAsync(PirepId, s, ct); }
+        try { await _api.UpdateAsync(PirepId, s, ct); _lastError = null; }
         catch (PhpvmsApiException ex) when (ex.Kind == ApiErrorKind.Invalid)
         {
             _lastError = ex.Message;

@@ -68,9 +68,10 @@ public sealed class LiveryInstaller
         Action<long /* received */, long /* total */>? progress, CancellationToken ct)
     {
         Directory.CreateDirectory(dir);
-        // The file name is whatever follows the last '/' of the URL. A query string would stay
-        // part of it.
-        var filePath = Path.Combine(dir, item.Url[(item.Url.LastIndexOf('/') + 1)..]);
+        // The file name is whatever follows the last '/' of the URL's path; a query string or
+        // fragment (signed or versioned links) is no part of it.
+        var urlPath = item.Url.Split('?', '#')[0];
+        var filePath = Path.Combine(dir, urlPath[(urlPath.LastIndexOf('/') + 1)..]);
         // Verify what's already there first — an earlier run can leave a complete ZIP behind.
         // A file that hashes clean is done; one that doesn't is refetched.
         if (File.Exists(filePath) && new FileInfo(filePath).Length is var have && have > 0)

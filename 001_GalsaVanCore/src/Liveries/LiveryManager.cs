@@ -74,6 +74,9 @@ public sealed partial class LiveryManager
             } while (_again && !ct.IsCancellationRequested);
         }
         finally { _gate.Release(); }
+        // A request that came after the loop's last check but before the release found the gate
+        // still held: its pass runs now.
+        if (_again && !ct.IsCancellationRequested) await SyncAsync(ct);
     }
 
     /// <summary>What the windows show: the feed, the fleets, and where each package stands.</summary>

@@ -178,7 +178,7 @@ public sealed class PhpvmsClient
     /// <summary>GET /api/galsavan/notifications?since= — the announcements addressed to the signed-in pilot created after <paramref name="since"/>.</summary>
     public Task<JsonElement> GetNotificationsAsync(DateTime since, CancellationToken ct = default)
         // UTC, second precision, Z-suffixed, so the client's local zone doesn't shift the cut-off.
-        => SendAsync(HttpMethod.Get, $"api/galsavan/notifications?since={Uri.EscapeDataString(since.ToUniversalTime().ToString("yyyy-MM-dd'T'HH:mm:ss'Z'"))}", null, ct);
+        => SendAsync(HttpMethod.Get, $"api/galsavan/notifications?since={Uri.EscapeDataString(since.ToUniversalTime().ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", System.Globalization.CultureInfo.InvariantCulture))}", null, ct);
 
     /// <summary>GET /api/galsavan/chat?since= — the signed-in pilot's chat feed since <paramref name="since"/>, with any deletions and a presence list.</summary>
     public async Task<ChatPage> GetChatAsync(long since, CancellationToken ct = default)

@@ -50,7 +50,7 @@ namespace GalsaVan.Core.Phpvms
             // values are converted.
             var utc = value.Kind == DateTimeKind.Local ? value.ToUniversalTime() : DateTime.SpecifyKind(value, DateTimeKind.Utc);
             // Seconds precision: fractions of a second are dropped when writing.
-            writer.WriteStringValue(utc.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'"));
+            writer.WriteStringValue(utc.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", System.Globalization.CultureInfo.InvariantCulture));
         }
     }
 }

@@ -9,12 +9,12 @@ namespace GalsaVan.Core.Sim
 
         public (bool ok, string reason) Check(Telemetry t)
         {
-            // The previous frame is replaced before any check, so a rejected frame still becomes
-            // the baseline for the next speed check.
+            // A frame at a real position (paused, frozen or accepted) becomes the baseline for the
+            // next speed check; one rejected as out of range or a placeholder does not, so it
+            // can't make a frozen frame after it look like movement.
             var prev = _prev;
-            _prev = t;
 
-            if (t.Paused) return (false, "paused");
+            if (t.Paused) { _prev = t; return (false, "paused"); }
             if (t.AltitudeMslFt < -2000 || t.AltitudeMslFt > 65000 || double.IsNaN(t.AltitudeMslFt))
                 return (false, "altitude out of range");
             if (Math.Abs(t.Lat) > 90 || Math.Abs(t.Lon) > 180 ||
@@ -23,6 +23,7 @@ namespace GalsaVan.Core.Sim
             // Garbage marker: "Lat~0 & Lon~0" (or Lon~±90)
             if (Math.Abs(t.Lat) < 0.01 && (Math.Abs(t.Lon) < 0.01 || Math.Abs(Math.Abs(t.Lon) - 90) < 0.01))
                 return (false, "placeholder position");
+            _prev = t;
             // Speed without movement = connection drop artifact
             if (prev != null && t.GroundSpeedKt > 30 && !t.Slew)
             {
