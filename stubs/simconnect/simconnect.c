@@ -1,7 +1,7 @@
 /*
  * Stand-in for MSFS's SimConnect.dll (the client library of Microsoft Flight Simulator), for
  * running GALSAVAN on Linux/Mono where MSFS cannot run. It exports the SimConnect_* functions
- * 002_GalsaVanSimMsfs/src/NativeSimConnectApi.cs imports and answers them the way the sim does:
+ * GalsaVan.Sim.Msfs/NativeSimConnectApi.cs imports and answers them the way the sim does:
  *   - Open queues the SIMCONNECT_RECV_OPEN packet;
  *   - AddToDataDefinition records each definition's datums in order with their types;
  *   - RequestDataOnSimObject asks for one SIMOBJECT_DATA packet per definition once a second

@@ -16,9 +16,9 @@ public class CabinTests
         public void Skip() => Calls.Add("skip");
     }
 
-    /// <summary>The library the App ships (003_GalsaVanApp/audio/library).</summary>
+    /// <summary>The library the App ships (GalsaVan.App/audio/library).</summary>
     static string ShippedLibrary([CallerFilePath] string here = "") =>
-        Path.Combine(Path.GetDirectoryName(here)!, "..", "..", "003_GalsaVanApp", "audio", "library");
+        Path.Combine(Path.GetDirectoryName(here)!, "..", "..", "GalsaVan.App", "audio", "library");
 
     /// <summary>As SetupCabin builds it for a short domestic flight.</summary>
     static CabinEngine Engine(Recorder player, ClipLibrary? clips = null, bool auto = true) =>
