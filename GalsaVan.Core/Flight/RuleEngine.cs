@@ -37,7 +37,7 @@ public sealed class RuleEngine
 
     public IReadOnlyList<RuleHit> Hits => _hits;
     public IReadOnlyList<string> Unsupported { get; }
-    /// <summary>Score final annoncé dans le rapport : 100 − Σpoints, bande [0;100] — SRV-P-YB-05.</summary>
+    /// <summary>Score final annoncé dans le rapport : 100 − Σpoints, bande [0;100].</summary>
     public int Score => Math.Max(0, 100 - _hits.Sum(h => h.Points));
 
     /// <summary>
@@ -55,7 +55,7 @@ public sealed class RuleEngine
         return hits;
     }
 
-    /// <summary>Réémission en reprise d'un vol reconnecté — SRV-P-YB-15 : la log est l'historique du vol, elle ne repart pas de zéro.</summary>
+    /// <summary>Réémission en reprise d'un vol reconnecté : la log est l'historique du vol, elle ne repart pas de zéro.</summary>
     public void Restore(IEnumerable<RuleHit> hits)
     {
         foreach (var h in hits)
@@ -129,7 +129,7 @@ public sealed class RuleEngine
         // wait.
         if ((now - s.Since.Value).TotalSeconds < r.DelayS) return null;
         if (!r.Repeatable && s.Hits > 0) return null;
-        // Plancher anti-spam intégré — 1 s — SRV-P-YB-13.
+        // Plancher anti-spam intégré — 1 s.
         if (s.LastHit is { } last && (now - last).TotalSeconds < Math.Max(r.CooldownS, 1)) return null;
         return Hit(r, s, now);
     }
