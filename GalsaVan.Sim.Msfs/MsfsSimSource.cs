@@ -119,8 +119,8 @@ public sealed class MsfsSimSource : ISimSource, IDisposable
     /// <summary>One connection attempt from <c>Open</c> to <c>Close</c>. True if it connected.</summary>
     private bool Session(int attempt)
     {
-        // Searching is set only from Disconnected. A reconnect after failed attempts therefore
-        // keeps the more specific Searching reason, and SetState dedupes repeats.
+        // Connecting is set only from Disconnected. A reconnect after failed attempts therefore
+        // keeps the more specific Connecting reason, and SetState dedupes repeats.
         if (State == SimConnectionState.Disconnected) SetState(SimConnectionState.Connecting, "looking for MSFS");
 
         using var evt = new AutoResetEvent(false);
@@ -143,7 +143,7 @@ public sealed class MsfsSimSource : ISimSource, IDisposable
         {
             var core = MsfsDatums.Core();
             var systems = MsfsDatums.Systems();
-            // The LVar definition goes third. The data handler recognises it by Id 3, so
+            // The LVar definition goes third. The data handler recognises it by LVarsId, so
             // MsfsDatums.LVars must keep that id.
             DataDefinition[] defs = _opt.LVars.Count > 0
                 ? [core, systems, MsfsDatums.LVars(_opt.LVars)]
@@ -229,7 +229,7 @@ public sealed class MsfsSimSource : ISimSource, IDisposable
                             // core packet. Telemetry is raised on core data alone, with whatever
                             // extras arrived last.
                             if (ReferenceEquals(def, systems)) systemsValues = values;
-                            else if (def.Id == 3)
+                            else if (def.Id == MsfsDatums.LVarsId)
                                 lVars = values.Where(kv => kv.Value is double).ToDictionary(kv => kv.Key, kv => (double)kv.Value);
                             else if (!ReferenceEquals(def, core)) break;
                             else TelemetryReceived?.Invoke(MsfsDatums.ToTelemetry(values, systemsValues, paused, now) with { LVars = lVars });
