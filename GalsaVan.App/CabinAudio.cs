@@ -75,10 +75,10 @@ public sealed class CabinAudio : ICabinPlayer, IDisposable
             try
             {
                 using var afr = new AudioFileReader(path) { Volume = 0.8f };
-                using var me = new WaveOutEvent { DeviceNumber = dev };
-                me.Init(afr);
-                me.Play();
-                while (me.PlaybackState == PlaybackState.Playing) Thread.Sleep(30);
+                using var wo = new WaveOutEvent { DeviceNumber = dev };
+                wo.Init(afr);
+                wo.Play();
+                while (wo.PlaybackState == PlaybackState.Playing) Thread.Sleep(30);
             }
             catch (Exception ex) { Log?.Invoke("tone: " + ex.Message); }
         }) { IsBackground = true, Name = "Tone" }.Start();
@@ -201,21 +201,21 @@ public sealed class CabinAudio : ICabinPlayer, IDisposable
     /// <summary>Loops a sample provider by rewinding at end.</summary>
     private sealed class LoopingProvider : ISampleProvider
     {
-        VorbisWaveReader wa;
-        public LoopingProvider(VorbisWaveReader reader) => wa = reader;
-        public WaveFormat WaveFormat => wa.WaveFormat;
+        VorbisWaveReader _reader;
+        public LoopingProvider(VorbisWaveReader reader) => _reader = reader;
+        public WaveFormat WaveFormat => _reader.WaveFormat;
         public int Read(float[] buffer, int offset, int count)
         {
             int total = 0;
             while (total < count)
             {
-                int n = wa.Read(buffer, offset + total, count - total);
+                int n = _reader.Read(buffer, offset + total, count - total);
                 if (n == 0)
                 {
                     // Rewinds at end of stream; an empty file breaks out instead of spinning
                     // forever, returning a short read.
-                    wa.Position = 0;
-                    if (wa.Length == 0) { break; }
+                    _reader.Position = 0;
+                    if (_reader.Length == 0) { break; }
                     continue;
                 }
                 total += n;

@@ -161,8 +161,8 @@ public sealed class FenixA32xProfile : IAircraftProfile
             SpeedbrakePct = N("A_FC_SPEEDBRAKE") is { } sb ? Math.Round(Math.Clamp((sb - 1) / 2, 0, 1) * 100) : null,
 
             // transponder and TCAS selectors
-            TransponderMode = NameA(N("S_XPDR_OPERATION"), ["STBY", "AUTO", "ON"]),
-            TcasMode = NameA(N("S_XPDR_MODE"), ["STBY", "TA", "TA/RA"]),
+            TransponderMode = PositionName(N("S_XPDR_OPERATION"), ["STBY", "AUTO", "ON"]),
+            TcasMode = PositionName(N("S_XPDR_MODE"), ["STBY", "TA", "TA/RA"]),
             AltitudeReporting = B("S_XPDR_ALTREPORTING"),
             BaroStd = B("S_FCU_EFIS1_BARO_STD"),
 
@@ -172,7 +172,7 @@ public sealed class FenixA32xProfile : IAircraftProfile
 
             // engine masters and mode selector
             EngineMaster1 = B("S_ENG_MASTER_1"), EngineMaster2 = B("S_ENG_MASTER_2"),
-            EngineModeSelector = NameA(N("S_ENG_MODE"), ["CRANK", "NORM", "IGN/START"]),
+            EngineModeSelector = PositionName(N("S_ENG_MODE"), ["CRANK", "NORM", "IGN/START"]),
         };
 
         // atLeast defaults to 1, so any switch position from 1 upward reads as on.
@@ -184,7 +184,7 @@ public sealed class FenixA32xProfile : IAircraftProfile
         bool? Lit(string n) => N(n) is { } d ? d > 0 : null;
 
         // discrete switch position (CRANK/NORM/…) → name
-        static string? NameA(double? v, string[] names) => v is { } d && Math.Round(d) is var i && i >= 0 && i < names.Length ? names[(int)i] : null;
+        static string? PositionName(double? v, string[] names) => v is { } d && Math.Round(d) is var i && i >= 0 && i < names.Length ? names[(int)i] : null;
     }
 
     private static readonly string[] Flaps = ["UP", "CONF 1", "CONF 1+F", "CONF 2", "CONF 3", "FULL"];

@@ -50,7 +50,7 @@ public sealed class FssEJetProfile : IAircraftProfile
         {
             AutopilotMaster = Raw("FSS_EXX_FGC_LT_AP") is { } ap ? ap > 0 && !t.OnGround : t.AutopilotMaster,
             Seatbelt = Raw("FSS_EXX_OVHD_PSGR_FSTN_BELT_SWITCH") is { } belt ? belt >= 1 : t.Seatbelt,
-            Autobrake = Vt(Raw("FSS_EXX_AUTOBRAKE"), "RTO", "OFF", "LO", "MED", "HI") ?? t.Autobrake,
+            Autobrake = PositionName(Raw("FSS_EXX_AUTOBRAKE"), "RTO", "OFF", "LO", "MED", "HI") ?? t.Autobrake,
         };
     }
 
@@ -99,5 +99,5 @@ public sealed class FssEJetProfile : IAircraftProfile
     /// Rounds to the nearest index, with .5 going to the even neighbour: 3.0 or 2.6 -&gt; names[3].
     /// Null, negative or too-large values give null.
     /// </summary>
-    internal static string? Vt(double? v, params string[] names) => v is { } d && Math.Round(d) is var i && i >= 0 && i < names.Length ? names[(int)i] : null;
+    internal static string? PositionName(double? v, params string[] names) => v is { } d && Math.Round(d) is var i && i >= 0 && i < names.Length ? names[(int)i] : null;
 }

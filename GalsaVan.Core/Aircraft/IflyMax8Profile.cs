@@ -60,7 +60,7 @@ public sealed class IflyMax8Profile : IAircraftProfile
         }
 
         // VC_Autobrake_SW_VAL: 0,10,..,50 -> RTO OFF 1 2 3 MAX
-        string Vi(string n, params string[] names) =>
+        string PositionName(string n, params string[] names) =>
             V(n) is { } d && Math.Round(d / 10) is var i && i >= 0 && i < names.Length
                 ? names[(int)i]
                 : null;
@@ -77,7 +77,7 @@ public sealed class IflyMax8Profile : IAircraftProfile
             LocArmed = B("VC_VOR_LOC_SW_LIGHT_VAL"),
             ApproachArmed = B("VC_APP_SW_LIGHT_VAL"),
 
-            Autobrake = Vi("VC_Autobrake_SW_VAL", "RTO", "OFF", "1", "2", "3", "MAX")
+            Autobrake = PositionName("VC_Autobrake_SW_VAL", "RTO", "OFF", "1", "2", "3", "MAX")
                         ?? t.Autobrake,
         };
     }

@@ -39,7 +39,7 @@ public readonly record struct CabinAction(double Delay, string Type);
 
 public sealed class CabinTracker
 {
-    public CabinSettings S { get; }
+    public CabinSettings Settings { get; }
     public string Phase { get; private set; } = "PreFlight";
     public string Sub { get; private set; } = "boarding";
     public MusicCommand Music { get; private set; }
@@ -54,7 +54,7 @@ public sealed class CabinTracker
     private double _lastTurb = -1e9;
     private bool _wasAirborne, _doorSeenOpen;
 
-    public CabinTracker(CabinSettings? settings = null) { S = settings ?? new(); }
+    public CabinTracker(CabinSettings? settings = null) { Settings = settings ?? new(); }
 
     /// <summary>
     /// Adds the items only the first time a key is seen, so repeated calls with the same key never
@@ -132,7 +132,7 @@ public sealed class CabinTracker
                 // welcome at T>=120.
                 _since["welcome"] = x.T;
             }
-            if (_fired.Contains("board") && !_fired.Contains("welcome") && x.T - _since.GetValueOrDefault("welcome", x.T) >= S.BoardingWelcomeDelay)
+            if (_fired.Contains("board") && !_fired.Contains("welcome") && x.T - _since.GetValueOrDefault("welcome", x.T) >= Settings.BoardingWelcomeDelay)
                 Once("welcome", output, new CabinAction(0, "BoardingWelcome"));
 
             // A closing edge only counts if the door was seen open at some point.
@@ -191,19 +191,19 @@ public sealed class CabinTracker
         if ((x.AltFt - _depElev > 10000 || x.AltFt > 10000) && x.VsFpm > 0)
             Once("after_takeoff", output, new CabinAction(0, "AfterTakeoff"));
 
-        bool level = Math.Abs(x.VsFpm) < S.CruiseVsBand && x.AglFt > 4000;
-        if (Held("level", level, x.T, S.CruiseHoldS))
+        bool level = Math.Abs(x.VsFpm) < Settings.CruiseVsBand && x.AglFt > 4000;
+        if (Held("level", level, x.T, Settings.CruiseHoldS))
         {
             // Reaching cruise suppresses the after-takeoff clip if it had not yet played.
             _fired.Add("after_takeoff");
             Phase = "Cruise"; Sub = "cruise";
-            string svc = S.LongHaul ? "MealService" : "CabinService";
+            string svc = Settings.LongHaul ? "MealService" : "CabinService";
             Once("cruise", output,
                 new CabinAction(0, "CaptainCruise"),
-                new CabinAction(S.ServiceAfterCruiseS, svc));
+                new CabinAction(Settings.ServiceAfterCruiseS, svc));
             // The meal time is taken as the cruise start plus the service delay, matching the
             // service clip's delay.
-            if (S.LongHaul) _mealT = x.T + S.ServiceAfterCruiseS;
+            if (Settings.LongHaul) _mealT = x.T + Settings.ServiceAfterCruiseS;
         }
 
         if (x.Seatbelt == false && _prev is not null && _prev.Seatbelt == true)
@@ -217,11 +217,11 @@ public sealed class CabinTracker
     private void Cruise(CabinSnapshot x, List<CabinAction> output)
     {
         var p = _prev;
-        if (S.LongHaul && _mealT.HasValue && _mealT.Value != 0 && x.T - _mealT.Value > S.RestAfterMealMin * 60)
+        if (Settings.LongHaul && _mealT.HasValue && _mealT.Value != 0 && x.T - _mealT.Value > Settings.RestAfterMealMin * 60)
             Once("rest", output, new CabinAction(0, "CabinRest"));
 
-        if (S.LongHaul && S.FlightTimeMin.HasValue && S.FlightTimeMin.Value != 0 && _takeoffT.HasValue)
-            if (x.T - _takeoffT.Value > (S.FlightTimeMin.Value - 120) * 60)
+        if (Settings.LongHaul && Settings.FlightTimeMin.HasValue && Settings.FlightTimeMin.Value != 0 && _takeoffT.HasValue)
+            if (x.T - _takeoffT.Value > (Settings.FlightTimeMin.Value - 120) * 60)
                 Once("prearrival", output, new CabinAction(0, "PreArrival"));
 
         // Plays on every off-to-on change of the sign, not just once.
@@ -230,7 +230,7 @@ public sealed class CabinTracker
 
         // Turbulence plays at most once per cooldown; the initial value lets the first jolt always
         // qualify.
-        if (Math.Abs(x.G - 1.0) > S.TurbulenceG && x.T - _lastTurb > S.TurbulenceCooldownS)
+        if (Math.Abs(x.G - 1.0) > Settings.TurbulenceG && x.T - _lastTurb > Settings.TurbulenceCooldownS)
         {
             _lastTurb = x.T;
             output.Add(new(0, "Turbulence"));
@@ -243,11 +243,11 @@ public sealed class CabinTracker
     {
         // Descent starts after VsFpm stays below TodVs for TodHoldS; defaults are below -500 fpm
         // for 40 s.
-        if (Held("tod", x.VsFpm < S.TodVs, x.T, S.TodHoldS))
+        if (Held("tod", x.VsFpm < Settings.TodVs, x.T, Settings.TodHoldS))
         {
             Phase = "Descent"; Sub = "descent"; _todT = x.T;
             var items = new List<CabinAction> { new(0, "CaptainDescent"), new(35, "DescentStarted") };
-            if (S.International) items.Add(new(120, "ArrivalInternational"));
+            if (Settings.International) items.Add(new(120, "ArrivalInternational"));
             Once("tod", output, items.ToArray());
         }
     }
@@ -255,7 +255,7 @@ public sealed class CabinTracker
     private void Descent(CabinSnapshot x, List<CabinAction> output)
     {
         // With no recorded top of descent the wait after it is skipped.
-        if (x.AglFt < 10000 && x.VsFpm < 0 && (_todT is null || x.T - _todT.Value > S.SecureAfterTodS))
+        if (x.AglFt < 10000 && x.VsFpm < 0 && (_todT is null || x.T - _todT.Value > Settings.SecureAfterTodS))
         {
             Phase = "Approach";
             Once("secure_landing", output, new CabinAction(0, "CabinSecured"));

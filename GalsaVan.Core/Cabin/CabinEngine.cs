@@ -51,7 +51,7 @@ public sealed class CabinEngine
     /// <summary>Plays one announcement type now; BoardingMusic starts the music instead.</summary>
     public void Fire(string type, double t, string source)
     {
-        var clip = _clips.Resolve(type, new CabinContext(Aircraft, Tracker.Phase, ClipLibrary.TimeOfDay(SimHour), Tracker.S.LongHaul));
+        var clip = _clips.Resolve(type, new CabinContext(Aircraft, Tracker.Phase, ClipLibrary.TimeOfDay(SimHour), Tracker.Settings.LongHaul));
         if (clip is null) { _log?.Invoke($"no clip for {type} ({source})"); return; }
         _log?.Invoke($"{clip.Label} ({source}, t={t:0})");
         if (type == "BoardingMusic") _player.StartMusic(clip);

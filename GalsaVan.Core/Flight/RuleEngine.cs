@@ -64,7 +64,7 @@ public sealed class RuleEngine
             // Restored hits rebuild Hits and LastHit, so a non-repeatable rule already logged
             // stays silent after reconnecting and cooldowns still count from the last logged hit.
             // Since is left null, so any hold delay starts over.
-            var s = St(h.Id);
+            var s = StateOf(h.Id);
             s.Hits++;
             s.LastHit = h.At;
         }
@@ -74,7 +74,7 @@ public sealed class RuleEngine
     public RuleHit? Event(string id, DateTime at, Func<double?, bool> violates)
     {
         if (!_rules.TryGetValue(id, out var r) || !violates(r.Parameter)) return null;
-        var s = St(id);
+        var s = StateOf(id);
         if (!r.Repeatable && s.Hits > 0) return null;
         // Event hits use CooldownS as given, with no one-second floor, so a zero cooldown lets the
         // same event repeat at once.
@@ -121,7 +121,7 @@ public sealed class RuleEngine
     /// <summary>Cycle commun : violation + délai de persistance + répétabilité + cooldown.</summary>
     private RuleHit? Tick(RuleConfig r, bool violating, DateTime now)
     {
-        var s = St(r.Id);
+        var s = StateOf(r.Id);
         if (!violating) { s.Since = null; return null; }
         s.Since ??= now;
         // The delay runs from the first violating sample, so with DelayS 3 and samples at 0, 2 and
@@ -143,7 +143,7 @@ public sealed class RuleEngine
         return h;
     }
 
-    private State St(string id) => _state.TryGetValue(id, out var s) ? s : _state[id] = new State();
+    private State StateOf(string id) => _state.TryGetValue(id, out var s) ? s : _state[id] = new State();
 
     private sealed class State
     {
