@@ -1135,32 +1135,21 @@ public sealed class AppController : IAsyncDisposable {
         lock (_flightLog) { log = _flightLog.TakeLast(40).Reverse().ToList(); track = _track.ToList(); }
         Dictionary<string, string> times;
         lock (_phaseTimes) times = new(_phaseTimes);
-        var filed = s.PirepId;
-        var flightNumber = p.FlightNumber;
-        var dep = p.Departure;
-        var arr = p.Arrival;
-        var alt = p.Alternate;
-        var divertedTo = to;
-        var divertedName = name(p.Departure);
-        var divertedToName = name(to);
-        var depPos = pos(p.Departure);
         var arrPos = pos(to);
-        var altPos = pos(p.Alternate);
-        var aircraft = $"{p.AircraftIcao}, {p.Registration}";
 
         return new {
-            filed,
-            flightNumber,
-            depIcao = dep,
-            arrIcao = arr,
-            altIcao = alt,
-            divertedTo = divertedTo,
-            depName = divertedName,
-            arrName = divertedToName,
-            depPos,
+            filed = s.PirepId,
+            flightNumber = p.FlightNumber,
+            depIcao = p.Departure,
+            arrIcao = p.Arrival,
+            altIcao = p.Alternate,
+            divertedTo = to,
+            depName = name(p.Departure),
+            arrName = name(to),
+            depPos = pos(p.Departure),
             arrPos,
-            altPos,
-            aircraft,
+            altPos = pos(p.Alternate),
+            aircraft = $"{p.AircraftIcao}, {p.Registration}",
             plannedTrack = p.Fixes.Select(x => new[] { x.Lat, x.Lon }),
             onTime = (e.Record.BlockOn ?? eta) is { } en ? FlightEngine.OnTime(en, p.SchedIn) is { } ot
                 ? new { text = ot.Text, late = ot.Minutes, actual = e.Record.BlockOn != null } : null : null,

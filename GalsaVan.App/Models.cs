@@ -36,7 +36,7 @@ public sealed record FlightOption
             // Distance may arrive as an object with an "nmi" field or as a bare number; anything
             // else leaves it null.
             distance = dist.ValueKind == JsonValueKind.Object && dist.TryGetProperty("nmi", out var n)
-                ? n.GetDouble() : dist.ValueKind == JsonValueKind.Number ? dist.GetDouble() : (double?)null;
+                ? n.GetDouble() : dist.ValueKind == JsonValueKind.Number ? dist.GetDouble() : null;
         }
 
         var aircraft = new List<AircraftOption>();

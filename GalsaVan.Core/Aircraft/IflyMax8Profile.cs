@@ -47,16 +47,16 @@ public sealed class IflyMax8Profile : IAircraftProfile
 
         // Tries "L:" + name first, then the bare name. Null means the lvar was not reported.
         double? V(string n) =>
-            lv.TryGetValue("L:" + n, out var v) || lv.TryGetValue(n, out v) ? v : (double?)null;
+            lv.TryGetValue("L:" + n, out var v) || lv.TryGetValue(n, out v) ? v : null;
         // Any positive value counts as lit. A missing lvar stays null rather than false.
-        bool? B(string n) => V(n) is { } v ? (v > 0) : (bool?)null;
+        bool? B(string n) => V(n) is { } v ? (v > 0) : null;
         // Null if any listed lvar is missing, otherwise true when at least one is lit. One missing
         // light hides the others.
         bool? any(params string[] ns)
         {
             // Materialised once so All and Any reuse the same lookups.
             var xs = ns.Select(B).ToList();
-            return !xs.All(x => x.HasValue) ? (bool?)null : xs.Any(x => x == true);
+            return !xs.All(x => x.HasValue) ? null : xs.Any(x => x == true);
         }
 
         // VC_Autobrake_SW_VAL: 0,10,..,50 -> RTO OFF 1 2 3 MAX

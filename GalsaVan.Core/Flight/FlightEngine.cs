@@ -546,7 +546,7 @@ public sealed class FlightEngine
         var blockOn = Record.BlockOn ?? Record.Landing ?? DateTime.UtcNow;
         int minutes = (int)Math.Round((blockOn - blockOff).TotalMinutes);
         double fuel = Record.BlockFuel is { } bf && Record.BlockOnFuel is { } bo ? Math.Max(0, Math.Round(bf - bo, 1)) : 0;
-        var file = new FileRequest
+        return new FileRequest
         {
             Distance = Math.Round(Record.DistanceNm, 1),
             FlightTime = minutes,
@@ -557,7 +557,6 @@ public sealed class FlightEngine
             BlockOffTime = Record.BlockOff, BlockOnTime = Record.BlockOn,
             Notes = string.IsNullOrWhiteSpace(notes) ? null : notes.Trim(),
         };
-        return file;
     }
 
     public EngineSnapshot Snapshot() => new(Status, TaxiIn, _airborneSeen, Record);
