@@ -39,8 +39,8 @@ public sealed class FlightSession : IAsyncDisposable
     public string? PirepId { get; private set; }
     public Uplink? Uplink { get; private set; }
 
-        /// <summary>The newest telemetry the session has accepted, if any.</summary>
-        public Telemetry? LastTelemetry => _last;
+    /// <summary>The newest telemetry the session has accepted, if any.</summary>
+    public Telemetry? LastTelemetry => _last;
     public bool Filed { get; private set; }
     public event Action<LogDto>? Logged;
     public event Action<string>? StatusChanged;
@@ -63,8 +63,8 @@ public sealed class FlightSession : IAsyncDisposable
     }
 
     /// <summary>Carry on from a flight whose state is in the database after a restart: the saved engine state, the same pirep, the queue.</summary>
-        /// <param name="logs">The ACARS chatter so far, if the database has it.</param>
-        /// <param name="prefile">The saved prefile request, kept so later saves still carry it.</param>
+    /// <param name="logs">The ACARS chatter so far, if the database has it.</param>
+    /// <param name="prefile">The saved prefile request, kept so later saves still carry it.</param>
     public async Task ResumeAsync(string pirepId, EngineSnapshot snapshot, UplinkOptions? options = null, CancellationToken ct = default, IEnumerable<LogDto>? logs = null, PrefileRequest? prefile = null)
     {
         var info = await _api.GetPirepAsync(pirepId, ct);
