@@ -129,7 +129,7 @@ public sealed class FenixA32xProfile : IAircraftProfile
         if (t.LVars is not { Count: > 0 } v) return t;
 
         // exterior: nav/logo switch, landing lights on when either side is at ON
-        var headlights = B("S_OH_EXT_LT_NAV_LOGO");
+        var navLogo = B("S_OH_EXT_LT_NAV_LOGO");
         // Both landing switches must be readable; position 2 or above on either side counts as on,
         // otherwise SimConnect's value is kept.
         var landing = N("S_OH_EXT_LT_LANDING_L") is { } ll && N("S_OH_EXT_LT_LANDING_R") is { } lr
@@ -142,7 +142,7 @@ public sealed class FenixA32xProfile : IAircraftProfile
             ApuRpm = N("I_OH_ELEC_APU_START_U") is { } apuStart && N("S_OH_ELEC_APU_MASTER") is { } apuMaster ? (apuStart > 0 && apuMaster > 0 ? 1 : 0) : t.ApuRpm,
 
             LightBeacon = B("S_OH_EXT_LT_BEACON") ?? t.LightBeacon,
-            LightNav = headlights ?? t.LightNav, LightLogo = headlights ?? t.LightLogo,
+            LightNav = navLogo ?? t.LightNav, LightLogo = navLogo ?? t.LightLogo,
             LightStrobe = N("S_OH_EXT_LT_STROBE") is { } st ? st >= 2 || (st >= 1 && !t.OnGround) : t.LightStrobe,
             LightLanding = landing ?? t.LightLanding,
             LightTaxi = B("S_OH_EXT_LT_NOSE") ?? t.LightTaxi,

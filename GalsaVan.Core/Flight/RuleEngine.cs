@@ -88,31 +88,31 @@ public sealed class RuleEngine
     /// <summary>Condition de violation — transcription factuelle des règles AFTL Manager, aucune valeur inventée.</summary>
     private static bool Violating(string id, double? p, Telemetry t, RuleContext c)
     {
-        var moteur = t.EnginesRunning.Any(e => e);
+        var engineRunning = t.EnginesRunning.Any(e => e);
         // C# pattern precedence applies "or" inside "is" before "&&", so this reads OnGround &&
         // (Status is "PBT" or "TXI"): on the ground during pushback or taxi only.
         var pbtTxi = t.OnGround && c.Status is "PBT" or "TXI";
         // The 50 ft AGL floor keeps rules gated on flight from firing just after liftoff or just
         // before touchdown.
-        var enVol = c.Airborne && !t.OnGround && t.AltitudeAglFt > 50;
+        var inFlight = c.Airborne && !t.OnGround && t.AltitudeAglFt > 50;
         return id switch
         {
-            "BEACON_LIGHTS_ON_ENGINE_RUNNING" => moteur && t.LightBeacon == false,
-            "EXCESS_BANK" => enVol && Math.Abs(t.BankDeg) > (p ?? 30),
-            "EXCESS_GFORCE" => enVol && t.GForce > (p ?? 2.0),
-            "EXCESS_PITCH" => enVol && Math.Abs(t.PitchDeg) > (p ?? 30),
+            "BEACON_LIGHTS_ON_ENGINE_RUNNING" => engineRunning && t.LightBeacon == false,
+            "EXCESS_BANK" => inFlight && Math.Abs(t.BankDeg) > (p ?? 30),
+            "EXCESS_GFORCE" => inFlight && t.GForce > (p ?? 2.0),
+            "EXCESS_PITCH" => inFlight && Math.Abs(t.PitchDeg) > (p ?? 30),
             "EXCESS_TAXI_SPEED" => pbtTxi && t.GroundSpeedKt > (p ?? 30),
             "LAND_LIGHTS_OFF_TAXI" => pbtTxi && !c.OnRunway && t.GroundSpeedKt > 1 && t.LightLanding == true,
-            "LAND_LIGHTS_OVER_10K" => enVol && t.AltitudeMslFt > (p ?? 10000) + 500 && t.LightLanding == true,
-            "LAND_LIGHTS_UNDER_10K" => enVol && t.AltitudeMslFt < (p ?? 10000) - 500 && t.LightLanding == false,
+            "LAND_LIGHTS_OVER_10K" => inFlight && t.AltitudeMslFt > (p ?? 10000) + 500 && t.LightLanding == true,
+            "LAND_LIGHTS_UNDER_10K" => inFlight && t.AltitudeMslFt < (p ?? 10000) - 500 && t.LightLanding == false,
             "OVERSPEED_WARNING" => t.OverspeedWarning == true,
             "SIMRATE_INCREASED" => t.SimRate > (p ?? 1) + 0.01,
             "SLEW_ACTIVATED" => t.Slew,
-            "SPEED_UNDER_10K" => enVol && t.AltitudeMslFt < 10000 && t.IasKt > 260,
-            "STALL_WARNING" => enVol && t.StallWarning == true,
-            "STROBES_ON_IN_FLIGHT" => enVol && t.LightStrobe == false,
+            "SPEED_UNDER_10K" => inFlight && t.AltitudeMslFt < 10000 && t.IasKt > 260,
+            "STALL_WARNING" => inFlight && t.StallWarning == true,
+            "STROBES_ON_IN_FLIGHT" => inFlight && t.LightStrobe == false,
             "STROBES_ON_TAXI" => pbtTxi && t.GroundSpeedKt > 1 && t.LightStrobe == true,
-            "THRUST_REVERSERS_INFLIGHT" => enVol && t.ReverserDeployed == true,
+            "THRUST_REVERSERS_INFLIGHT" => inFlight && t.ReverserDeployed == true,
             "THRUST_REVERSERS_SPEED" => t.OnGround && t.ReverserDeployed == true && t.GroundSpeedKt < (p ?? 60),
             _ => false,
         };
